@@ -1,0 +1,349 @@
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Data;
+using System.Windows.Documents;
+using System.Windows.Input;
+
+namespace Ralnelia.App;
+
+public partial class MainWindow : Window
+{
+    internal readonly Grid RootGrid = new();
+    internal readonly ColumnDefinition SidebarColumn = new();
+    internal readonly ColumnDefinition ContentColumn = new();
+    internal readonly ColumnDefinition DrawerLineColumn = new();
+    internal readonly ColumnDefinition DrawerColumn = new();
+    internal readonly Border SidebarHost = new();
+    internal readonly Grid ContentArea = new();
+    internal readonly ContentControl PageHost = new();
+    internal readonly DockPanel ShelfView = new();
+    internal readonly ContentControl ModeToggleHost = new();
+    internal readonly Button ArchiveAllButton = new();
+    internal readonly TextBlock SelectionHint = new();
+    internal readonly TextBlock ListTitle = new();
+    internal readonly TextBlock ListCount = new();
+    internal readonly DockPanel FilterBar = new();
+    internal readonly ContentControl SortHost = new();
+    internal readonly StackPanel FilterChips = new();
+    internal readonly StackPanel ShelfEmpty = new();
+    internal readonly TextBlock ShelfEmptyTitle = new();
+    internal readonly TextBlock ShelfEmptyDetail = new();
+    internal readonly Button ShelfEmptyNew = new();
+    internal readonly ScrollViewer ShelfScroll = new();
+    internal readonly WrapPanel ShelfPanel = new();
+    internal readonly ContentControl ProjectTableHost = new();
+    internal readonly Border DrawerLine = new();
+    internal readonly DockPanel DrawerHost = new();
+    internal readonly Button BackButton = new();
+    internal readonly Button CloseDrawerButton = new();
+    internal readonly Button ExpandButton = new();
+    internal readonly Button MoreButton = new();
+    internal readonly StackPanel MultiPanel = new();
+    internal readonly ScrollViewer Detail = new();
+    internal readonly Border LabelCard = new();
+    internal readonly Button TagChip = new();
+    internal readonly ToggleButton StarButton = new();
+    internal readonly TextBox NameBox = new();
+    internal readonly TextBlock CourseLine = new();
+    internal readonly DockPanel MetaLine = new();
+    internal readonly Button ProgressButton = new();
+    internal readonly ProgressBar ProgressBar = new();
+    internal readonly StackPanel DeadlineRow = new();
+    internal readonly Button DeadlineIcon = new();
+    internal readonly TextBlock DeadlineLabel = new();
+    internal readonly Button DeadlineChip = new();
+    internal readonly TextBlock DeadlineLeft = new();
+    internal readonly WrapPanel JoinRow = new();
+    internal readonly Button JoinScheduleButton = new();
+    internal readonly Button JoinCheckInButton = new();
+    internal readonly StackPanel StatusFooter = new();
+    internal readonly Border StatusDivider = new();
+    internal readonly Button PrimaryButton = new();
+    internal readonly Button FolderActionButton = new();
+    internal readonly Run StatusLabel = new();
+    internal readonly Run StatusText = new();
+    internal readonly Run StatusDetail = new();
+    internal readonly StackPanel CheckInSection = new();
+    internal readonly TextBlock ItemsSummary = new();
+    internal readonly TextBlock ItemsTitle = new();
+    internal readonly TextBlock ReadOnlyHint = new();
+    internal readonly Border CueCard = new();
+    internal readonly DataGrid CueGrid = new();
+    internal readonly DockPanel CueFooter = new();
+    internal readonly StackPanel FeeFooter = new();
+    internal readonly TextBlock FeeSummary = new();
+    internal readonly TextBlock FeeOwed = new();
+    internal readonly Button SettleButton = new();
+    internal readonly Button AddCueButton = new();
+    internal readonly Button CourseButton = new();
+    internal readonly ContentControl FilesHost = new();
+    internal readonly Button AddNotesButton = new();
+    internal readonly Button NotesView = new();
+    internal readonly TextBlock NotesText = new();
+    internal readonly StackPanel NotesEditor = new();
+    internal readonly TextBox NotesBox = new();
+    internal readonly Expander LogExpander = new();
+    internal readonly DockPanel LogAddRow = new();
+    internal readonly Button LogAddButton = new();
+    internal readonly TextBox LogInput = new();
+    internal readonly StackPanel LogPanel = new();
+    internal readonly StackPanel DeletedActions = new();
+    internal readonly Button RestoreButton = new();
+    internal readonly Button PurgeButton = new();
+    internal readonly Border Toast = new();
+    internal readonly TextBlock ToastText = new();
+    internal readonly Button ToastUndo = new();
+
+    public MainWindow()
+    {
+        BuildLayout();
+        // Sync events can arrive off the UI thread, so the handler is marshalled through the
+        // dispatcher before touching any control. The list is reloaded for every change, but the
+        // detail only for remote ones, since a local change already shows in the drawer.
+        App.Sync.Changed += remote => Dispatcher.BeginInvoke(new System.Action(() =>
+        {
+            ReloadList();
+            if (!remote) return;
+            // While an edit is open, reloading the detail would replace the row being edited and
+            // drop the typed value, so the reload is deferred by setting a flag instead.
+            if (_editing) _reloadAfterEdit = true;
+            else ReloadDetail();
+        }));
+        // Unlike the other sync handlers this one calls the UI directly, without going through the
+        // dispatcher, so it relies on Loaded being raised on the UI thread.
+        App.Sync.Loaded += () =>
+        {
+            // Clearing the cached column layout makes the next detail load rebuild the cue columns
+            // from the freshly loaded data, rather than reuse a layout from before the load.
+            _columnLayout = null;
+            ReloadList();
+            ReloadDetail();
+        };
+        App.Sync.StatusChanged += () => Dispatcher.BeginInvoke(new System.Action(
+            UpdateSyncStatus));
+        App.Sync.AccountChanged += () => Dispatcher.BeginInvoke(new System.Action(
+            () => { UpdateAccount(); UpdateSyncStatus(); }));
+        PreviewKeyDown += (_, e) =>
+        {
+            // This is an exact match on Control, so Ctrl+Shift+F or Ctrl+Alt+K do not open search.
+            if (Keyboard.Modifiers == ModifierKeys.Control
+                && e.Key is Key.F or Key.K)
+            { e.Handled = true; ShowSearch(); return; }
+            // The undo shortcuts accept any combination that has Control but not Alt, so that
+            // Ctrl+Shift+Z counts as redo. Inside a TextBox the key is left alone so the box keeps
+            // its own text undo.
+            if ((Keyboard.Modifiers & ModifierKeys.Control) != 0
+                && (Keyboard.Modifiers & ModifierKeys.Alt) == 0
+                && e.Key is Key.Z or Key.Y
+                && Keyboard.FocusedElement is not TextBox)
+            { e.Handled = true; UndoOrRedo(e.Key == Key.Z && (Keyboard.Modifiers & ModifierKeys.Shift) == 0); return; }
+        };
+        // A press on a row that is already selected postpones collapsing a multi-selection until
+        // the button is released, so that a drag can start with the whole selection. On release
+        // both pending states are cleared whether or not they were used.
+        CueGrid.PreviewMouseLeftButtonUp += (_, _) =>
+        {
+            // The selection collapses to the single row only when both a postponed row and a press
+            // position are still set at release time.
+            if (_collapseOnUp is { } c && _dragStart is not null)
+                { CueGrid.SelectedItems.Clear(); CueGrid.SelectedItem = c; }
+            _collapseOnUp = null;
+            _dragStart = null;
+        };
+        // Pending edits are written on close and whenever the window loses focus, so that typed
+        // text is not lost when the user switches to another window.
+        Closing += (_, _) => CommitPendingEdits();
+        Deactivated += (_, _) => CommitPendingEdits();
+        // Two separate Activated handlers run in the order they were added: the sync status shown
+        // is refreshed first, then the sync service is told about the activation.
+        Activated += (_, _) => UpdateSyncStatus();
+        Activated += (_, _) => App.Sync.WindowActivated();
+    }
+
+    /// <summary>
+    /// Builds a cue column bound to the given path. Width is in pixels unless star is set, in which
+    /// case width is a star weight; for example, 2 with star gives twice the share of a column
+    /// weighted 1. Columns built here can never be dragged to a new position by the user.
+    /// </summary>
+    internal static DataGridTextColumn TextColumn(string header, string path, double width,
+                                                  bool readOnly = false, bool star = false) => new()
+    {
+        Header = header,
+        Binding = new Binding(path),
+        Width = star ? new DataGridLength(width, DataGridLengthUnitType.Star) : new DataGridLength(width),
+        IsReadOnly = readOnly,
+        CanUserReorder = false,
+        ElementStyle = CellText(false, TextAlignment.Left, null),
+        EditingElementStyle = CellEditor(),
+    };
+
+    /// <summary>
+    /// Sets the dock on the element and returns that same element, so a child can be docked inline
+    /// inside a collection initializer.
+    /// </summary>
+    static T Docked<T>(T element, Dock dock) where T : UIElement
+    {
+        DockPanel.SetDock(element, dock);
+        return element;
+    }
+
+    void BuildLayout()
+    {
+        // The column order fixes the grid indices used below: 0 is the sidebar, 1 the content, 2
+        // the drawer divider and 3 the drawer.
+        RootGrid.ColumnDefinitions.Add(SidebarColumn);
+        RootGrid.ColumnDefinitions.Add(ContentColumn);
+        RootGrid.ColumnDefinitions.Add(DrawerLineColumn);
+        RootGrid.ColumnDefinitions.Add(DrawerColumn);
+        Grid.SetColumn(SidebarHost, 0);
+        Grid.SetColumn(ContentArea, 1);
+        Grid.SetColumn(DrawerLine, 2);
+        Grid.SetColumn(DrawerHost, 3);
+        // The toast is placed in the content column and added last, so it draws on top of the
+        // content area rather than beside it.
+        Grid.SetColumn(Toast, 1);
+        RootGrid.Children.Add(SidebarHost);
+        RootGrid.Children.Add(ContentArea);
+        RootGrid.Children.Add(DrawerLine);
+        RootGrid.Children.Add(DrawerHost);
+        RootGrid.Children.Add(Toast);
+
+        ContentArea.Children.Add(PageHost);
+        // The shelf is added after the page host and so draws above it in the same grid cell.
+        ContentArea.Children.Add(ShelfView);
+
+        ShelfView.Children.Add(Docked(new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            Children = { ModeToggleHost, ArchiveAllButton, SelectionHint, ListTitle, ListCount },
+        }, Dock.Top));
+        // In a DockPanel the last child fills the remaining space, so docked children must be
+        // added before the filling one. This is why the sort control goes in before the chips, and
+        // in the other panels the grid, log input and detail come last.
+        FilterBar.Children.Add(Docked(SortHost, Dock.Right));
+        FilterBar.Children.Add(FilterChips);
+        ShelfView.Children.Add(Docked(FilterBar, Dock.Top));
+        ShelfEmpty.Children.Add(ShelfEmptyTitle);
+        ShelfEmpty.Children.Add(ShelfEmptyDetail);
+        ShelfEmpty.Children.Add(ShelfEmptyNew);
+        ShelfScroll.Content = ShelfPanel;
+        // The empty state, shelf scroller and project table share a single grid cell, stacked in
+        // this order with the table drawn on top.
+        ShelfView.Children.Add(new Grid { Children = { ShelfEmpty, ShelfScroll, ProjectTableHost } });
+
+        DrawerHost.Children.Add(Docked(new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            Children = { BackButton, CloseDrawerButton, ExpandButton, MoreButton },
+        }, Dock.Top));
+        DrawerHost.Children.Add(Docked(MultiPanel, Dock.Top));
+        DrawerHost.Children.Add(Detail);
+
+        MetaLine.Children.Add(Docked(ProgressButton, Dock.Left));
+        MetaLine.Children.Add(ProgressBar);
+        DeadlineRow.Orientation = Orientation.Horizontal;
+        DeadlineRow.Children.Add(DeadlineIcon);
+        DeadlineRow.Children.Add(DeadlineLabel);
+        DeadlineRow.Children.Add(DeadlineChip);
+        DeadlineRow.Children.Add(DeadlineLeft);
+        JoinRow.Children.Add(JoinScheduleButton);
+        JoinRow.Children.Add(JoinCheckInButton);
+        LabelCard.Child = new StackPanel
+        {
+            Children = { TagChip, StarButton, NameBox, CourseLine, MetaLine, DeadlineRow, JoinRow },
+        };
+
+        StatusFooter.Children.Add(StatusDivider);
+        StatusFooter.Children.Add(PrimaryButton);
+        StatusFooter.Children.Add(FolderActionButton);
+        StatusFooter.Children.Add(new TextBlock { Inlines = { StatusLabel, StatusText, StatusDetail } });
+
+        FeeFooter.Children.Add(FeeSummary);
+        FeeFooter.Children.Add(FeeOwed);
+        FeeFooter.Children.Add(SettleButton);
+        CueFooter.Children.Add(Docked(FeeFooter, Dock.Left));
+        // Both right-docked buttons stack from the right edge in the order they are added, so the
+        // course button ends up at the far right and the add-cue button sits to its left.
+        CueFooter.Children.Add(Docked(CourseButton, Dock.Right));
+        CueFooter.Children.Add(Docked(AddCueButton, Dock.Right));
+        CueCard.Child = new DockPanel { Children = { Docked(CueFooter, Dock.Bottom), CueGrid } };
+        CheckInSection.Children.Add(ItemsSummary);
+        CheckInSection.Children.Add(ItemsTitle);
+        CheckInSection.Children.Add(ReadOnlyHint);
+        CheckInSection.Children.Add(CueCard);
+
+        NotesView.Content = NotesText;
+        // The Done button is kept only as a local and never stored in a field, so its click
+        // handler is attached through this variable further down.
+        var notesDone = new Button();
+        NotesEditor.Children.Add(NotesBox);
+        NotesEditor.Children.Add(notesDone);
+
+        LogAddRow.Children.Add(Docked(LogAddButton, Dock.Right));
+        LogAddRow.Children.Add(LogInput);
+        LogExpander.Content = new StackPanel { Children = { LogAddRow, LogPanel } };
+
+        DeletedActions.Children.Add(RestoreButton);
+        DeletedActions.Children.Add(PurgeButton);
+
+        Detail.Content = new StackPanel
+        {
+            Children =
+            {
+                LabelCard, StatusFooter, CheckInSection, FilesHost, AddNotesButton,
+                NotesView, NotesEditor, LogExpander, DeletedActions,
+            },
+        };
+
+        Toast.Child = new StackPanel { Orientation = Orientation.Horizontal, Children = { ToastText, ToastUndo } };
+
+        Content = RootGrid;
+
+        ArchiveAllButton.Click += ArchiveAll_Click;
+        ShelfEmptyNew.Click += NewProject_Click;
+        ShelfScroll.MouseLeftButtonDown += ShelfScroll_MouseLeftButtonDown;
+        BackButton.Click += CloseDrawer_Click;
+        CloseDrawerButton.Click += CloseDrawer_Click;
+        ExpandButton.Click += Expand_Click;
+        MoreButton.Click += More_Click;
+        Detail.DragOver += Detail_DragOver;
+        Detail.Drop += Detail_Drop;
+        TagChip.Click += ProjectSettings_Click;
+        StarButton.Click += Star_Click;
+        NameBox.LostFocus += NameBox_LostFocus;
+        NameBox.KeyDown += NameBox_KeyDown;
+        ProgressButton.Click += ProgressButton_Click;
+        DeadlineIcon.Click += DeadlineChip_Click;
+        DeadlineChip.Click += DeadlineChip_Click;
+        JoinScheduleButton.Click += JoinSchedule_Click;
+        JoinCheckInButton.Click += JoinCheckIn_Click;
+        PrimaryButton.Click += PrimaryButton_Click;
+        FolderActionButton.Click += FolderAction_Click;
+        CueCard.SizeChanged += CueCard_SizeChanged;
+        CueGrid.CellEditEnding += CueGrid_CellEditEnding;
+        CueGrid.BeginningEdit += CueGrid_BeginningEdit;
+        CueGrid.MouseDoubleClick += CueGrid_MouseDoubleClick;
+        CueGrid.ColumnReordered += CueGrid_ColumnReordered;
+        CueGrid.PreviewMouseLeftButtonDown += CueGrid_PreviewMouseLeftButtonDown;
+        CueGrid.PreviewMouseMove += CueGrid_PreviewMouseMove;
+        CueGrid.PreviewKeyDown += CueGrid_PreviewKeyDown;
+        CueGrid.ContextMenuOpening += CueGrid_ContextMenuOpening;
+        CueGrid.PreviewMouseWheel += CueGrid_PreviewMouseWheel;
+        CueGrid.DragOver += CueGrid_DragOver;
+        CueGrid.DragLeave += CueGrid_DragLeave;
+        CueGrid.Drop += CueGrid_Drop;
+        SettleButton.Click += Settle_Click;
+        AddCueButton.Click += AddCue_Click;
+        CourseButton.Click += CourseSettings_Click;
+        AddNotesButton.Click += EditNotes_Click;
+        NotesView.Click += EditNotes_Click;
+        NotesBox.LostFocus += NotesBox_LostFocus;
+        notesDone.Click += NotesDone_Click;
+        LogAddButton.Click += LogAdd_Click;
+        LogInput.KeyDown += LogInput_KeyDown;
+        RestoreButton.Click += Restore_Click;
+        PurgeButton.Click += Purge_Click;
+    }
+}
