@@ -181,7 +181,7 @@ public sealed class AccountService
         }
         // The session is built but not stored until sync agrees, so a refused login leaves the
         // previous state untouched.
-        var session = new AccountSession(token, id).Update(user);
+        var session = new AccountSession(token, id, "").Update(user);
         // 登录前先让同步引擎准备；被阻止就放弃这次登录。
         if (_sync is not null && !await _sync.PrepareForLoginAsync(session.UserId, session.Username).ConfigureAwait(false))
             return false;

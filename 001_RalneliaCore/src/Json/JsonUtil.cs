@@ -227,3 +227,11 @@ public static class JsonUtil
 	public static JsonObject CloneObject(JsonObject o) =>
 		(JsonObject)o.DeepClone();
 }
+
+/// <summary>The server's record dates (clientUpdated), millisecond precision.</summary>
+public static class PbDate
+{
+	public static string Format(DateTime value) => JsonUtil.FormatPocketBaseDate(value);
+
+	public static DateTime? Parse(string? text) => JsonUtil.ParseDate(text);
+}

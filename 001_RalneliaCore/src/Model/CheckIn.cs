@@ -18,6 +18,8 @@ public sealed partial record CheckInTimerState(
 {
     public const string FileName = "checkin-timer.json";
 
+    public bool IsRunning => RunningSince is not null;
+
     /// <summary>超过这么久再停，就要先问一句——多半是忘了点停，把一整夜算进去没有意义。</summary>
     public static readonly TimeSpan ConfirmAfter = TimeSpan.FromHours(3);
 

@@ -3,7 +3,7 @@ namespace Ralnelia.Core.Model;
 /// <summary>
 /// The day view's display groups.
 /// </summary>
-public enum TodayGroup { Now, Later, Deadline, CheckIn }
+public enum TodayGroup { Overdue, Now, Later, Deadline, CheckIn }
 
 /// <summary>
 /// The forward action and its undo are paired by position: Advance with Regress, CheckIn with

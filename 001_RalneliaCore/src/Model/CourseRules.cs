@@ -148,10 +148,10 @@ public static class CourseRules
                     SlotDate = Model.CourseSettings.DayKey(day),
                     Person = @new.Person, Place = @new.Place, Fee = @new.LessonFee, StartDate = null,
                 };
-                cue.SetTimedSchedule(range.Start, range.End);
+                cue.SetTimedSchedule(range.From, range.To);
                 // An instance generated after it has ended is created in the done stage. Its stage
                 // date is the day it was held, not the current time.
-                if (range.End <= now)
+                if (range.To <= now)
                 {
                     cue.StageId = p.Vocabulary.DoneStage.Id;
                     cue.StageDates[JsonUtil.FormatGuid(p.Vocabulary.DoneStage.Id)] = day.ToUniversalTime();

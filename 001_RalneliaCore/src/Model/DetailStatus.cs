@@ -51,7 +51,7 @@ public sealed record DetailStatus(string Label, string Text, string? Detail,
                 null, Today.IsOverdue(p, now), DetailPrimary.Advance, "推进",
                 label + " → " + nextStage, current.Id);
         // Only the first " · " part of the next-step text is kept as the detail.
-        var navStep = Today.NextStep(p, now, files: true)?.Item2;
+        var navStep = Today.NextStep(p, now, countdown: true)?.Item2;
         var detail = navStep?.Split(" · ").FirstOrDefault();
         return new("下一条", label, detail, false, DetailPrimary.None, null, null, current.Id);
     }

@@ -85,6 +85,9 @@ public sealed partial class Project
             if (c.Title == old) c.Title = name;
     }
 
+    public bool IsDeleted => DeletedAt is not null;
+    public bool IsArchived => ArchivedAt is not null;
+
     public bool IsActive => !IsDeleted && !IsArchived && Status != "done";
 
     /// <summary>项目的链接（存在 Extra 里；本地文件夹走 FolderPath）。</summary>
@@ -262,7 +265,7 @@ public sealed partial class Project
     }
 
     /// <summary>这个项目的进度算法。优先级：手动 → 打卡（记录先声明，那就算）→ 作品 → 没有。</summary>
-    public enum ProgressSource { Items, CheckIn, Manual, None }
+    public enum ProgressSource { Items, CheckIn, Manual, None, PressDone = Items }
 
     /// <summary>
     /// Manual wins whenever it is chosen; check-in mode only counts while check-in is enabled,

@@ -106,8 +106,8 @@ public sealed class SyncEngine : IDisposable
             // Signed out, a failure message is still shown so an expired login stays visible.
             if (_session() is null)
                 return Status.Kind == SyncStatusKind.Failed
-                    ? new(Status.Message ?? "", SummaryTone.Problem, Retry: false)
-                    : new("已保存到本机", SummaryTone.Normal, Retry: false);
+                    ? new(Status.Message ?? "", SummaryTone.Problem, CanRetry: false)
+                    : new("已保存到本机", SummaryTone.Normal, CanRetry: false);
             var pending = PendingCount;
             return Status.Kind switch
             {
