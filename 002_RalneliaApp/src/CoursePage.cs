@@ -1,3 +1,11 @@
+using System.Windows;
+using System.Windows.Automation;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Input;
+using System.Windows.Media;
+using Ralnelia.Core.Model;
+
 namespace Ralnelia.App;
 
 /// <summary>课表：用现有的 Cue——有上课时间的进度表——在一周表格里按时间排课。</summary>

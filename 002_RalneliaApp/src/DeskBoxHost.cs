@@ -1,3 +1,4 @@
+using System.IO;
 using System.Runtime.InteropServices;
 using Ralnelia.Core.Storage;
 using static Ralnelia.Core.Storage.DeskBoxes;

@@ -1,3 +1,5 @@
+using System.IO;
+using System.Windows;
 using WinForms = System.Windows.Forms;
 
 namespace Ralnelia.App;

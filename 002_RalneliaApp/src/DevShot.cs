@@ -1,3 +1,4 @@
+using System.Windows;
 using System.IO;
 using System.Linq;
 using System.Windows.Media;

@@ -1,4 +1,11 @@
+using System.Windows.Automation;
+using System.IO;
 using System.Runtime.InteropServices;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Input;
+using System.Windows.Media;
 using Ralnelia.Core.Storage;
 
 namespace Ralnelia.App;

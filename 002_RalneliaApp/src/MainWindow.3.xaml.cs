@@ -1,3 +1,6 @@
+using System.Windows.Media;
+using System.IO;
+using System.Windows;
 using Ralnelia.Core.Model;
 using System.Runtime.InteropServices;
 using System.Windows.Automation;

@@ -12,7 +12,7 @@ public partial class MainWindow : Window
 {
     public MainWindow()
     {
-        InitializeComponent();
+        BuildLayout();
         Title = AppFlavor.IsDev ? "Ralnelia（测试服务器）" : "Ralnelia";
         App.Repo.Changed += remote => Dispatcher.BeginInvoke(() =>
         {
@@ -27,7 +27,8 @@ public partial class MainWindow : Window
         Theme.Changed += () => { _columnLayout = null; ReloadList(); ReloadDetail(); };   // 换主题就重排表格
         App.Sync.StatusChanged += () => Dispatcher.BeginInvoke(UpdateSyncStatus);
         App.Account.SessionChanged += () => Dispatcher.BeginInvoke(() => { UpdateAccount(); UpdateSyncStatus(); });
-        // 回到窗口时静默同步一次——不等定时器。
+        // 回到窗口时先刷新同步状态，再静默同步一次——不等定时器。
+        Activated += (_, _) => UpdateSyncStatus();
         Activated += (_, _) => App.Sync.WindowActivated();
 
         // Ctrl+F / Ctrl+K 打开搜索。

@@ -11,7 +11,6 @@ using Microsoft.Win32;
 using Ralnelia.Core;
 using WpfClipboard = System.Windows.Clipboard;
 using Ralnelia.Core.Model;
-using Ralnelia.Core.Store;
 using Point = System.Windows.Point;
 using MessageBox = System.Windows.MessageBox;
 using Brushes = System.Windows.Media.Brushes;

@@ -7,7 +7,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using Microsoft.Win32;
 using Ralnelia.Core;
-using Ralnelia.Core.Export;
 using Ralnelia.Core.Model;
 using Point = System.Windows.Point;
 

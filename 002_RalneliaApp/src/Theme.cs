@@ -1,5 +1,6 @@
 namespace Ralnelia.App;
 
+using System.IO;
 using System.Windows;
 using System.Windows.Media;
 

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using Ralnelia.Core.Model;
-using Ralnelia.Core.Stores;
 
 namespace Ralnelia.App;
 
