@@ -147,7 +147,7 @@ namespace Ralnelia.App
             _where.Children.Clear();
             switch (Destination)
             {
-                case ArchiveDestination.Unified:
+                case ArchiveDestination.Directory:
                     // The unified directory is read from ViewPrefs on each refresh, so a folder
                     // picked here shows at once after Refresh.
                     _where.Children.Add(PathText(ViewPrefs.ArchiveDirectory ?? "未设置"));
@@ -157,7 +157,7 @@ namespace Ralnelia.App
                         if (picked != null) { ViewPrefs.ArchiveDirectory = picked; Refresh(); }
                     }));
                     break;
-                case ArchiveDestination.Custom:
+                case ArchiveDestination.Choose:
                     _where.Children.Add(PathText(_chosen ?? "还没选"));
                     var menu = new ContextMenu();
                     var browse = new MenuItem { Header = "选择或新建文件夹…" };
@@ -256,9 +256,9 @@ namespace Ralnelia.App
             var options = Current;
             // These checks apply only while moving is on. With moving off, a missing destination
             // does not stop archiving.
-            if (options.MoveFolders && options.Destination == ArchiveDestination.Custom && options.Chosen == null)
+            if (options.MoveFolders && options.Destination == ArchiveDestination.Choose && options.Chosen == null)
             { ShowNotice("还没选归档到哪个文件夹"); return; }
-            if (options.MoveFolders && options.Destination == ArchiveDestination.Unified && ViewPrefs.ArchiveDirectory == null)
+            if (options.MoveFolders && options.Destination == ArchiveDestination.Directory && ViewPrefs.ArchiveDirectory == null)
             { ShowNotice("还没设统一归档目录"); return; }
             // Result keeps its all-false default unless confirming succeeds, so a cancelled dialog
             // reports nothing to do.

@@ -275,7 +275,7 @@ public sealed class DeskWidget : Window
             body.Children.Add(Note(queue[n].Reason));
             var stepLine = new TextBlock
             {
-                Text = Today.NextStep(p, now, false)?.Preferred ?? "",
+                Text = Today.NextStep(p, now, false)?.Title ?? "",
                 FontSize = NoteSize, TextTrimming = TextTrimming.CharacterEllipsis,
                 Margin = new Thickness(0, 2, 0, 0),
             };
@@ -319,7 +319,7 @@ public sealed class DeskWidget : Window
 
             var step = Today.NextStep(p, now, false);
             var top = step is { } pick && p.Source != Project.ProgressSource.Manual
-                ? $"{row.Reason} · {pick.Preferred}"
+                ? $"{row.Reason} · {pick.Title}"
                 : row.Reason;
             var sub = Note(top);
             if (Today.IsOverdue(p, now)) { sub.Foreground = Theme.Red; sub.Opacity = 1; }
@@ -378,12 +378,12 @@ public sealed class DeskWidget : Window
             Rebuild();
             return;
         }
-        if (Today.PrimaryAction(row, now) is { Kind: TodayActionKind.AdvanceCue, Cue: { } cue })
+        if (Today.PrimaryAction(row, now) is { Kind: TodayActionKind.Advance, Cue: { } cue })
         {
             int at = p.StageIndex(cue);
             var to = p.Vocabulary.Title(at < p.Vocabulary.LastIndex ? at + 1 : at);
             // 跳过时的说明要写跳出去的那个，不是页上留下的那个：此刻它才是真的跳过去的那条
-            var skipped = Today.NextStep(p, now, true)?.Preferred
+            var skipped = Today.NextStep(p, now, true)?.Title
                        ?? (cue.Title.Length == 0 ? $"第 {cue.Number} 条" : cue.Title);
             App.Repo.Update(p.Id, x => x.AdvanceCue(cue.Id, row.Type), $"「{skipped}」推进到「{to}」");
         }

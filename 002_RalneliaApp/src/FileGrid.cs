@@ -362,7 +362,7 @@ internal sealed class FileGrid : ListBox
                 e.Handled = true;
                 break;
             case Key.C when ctrl:
-                ShellKit.CopyToClipboard(SelectedPaths);
+                ShellKit.CopyToClipboard(SelectedPaths, cut: false);
                 e.Handled = true;
                 break;
             case Key.X when ctrl:

@@ -346,7 +346,52 @@ internal static class FileOps
         File.Move(from, to);
     }
 
+    /// <summary>把文字放上剪贴板；剪贴板被别的程序占着就算了。</summary>
+    public static void SafeCopy(string text)
+    {
+        try
+        {
+            Clipboard.SetText(text);
+        }
+        catch (ExternalException)
+        {
+        }
+    }
+
     #region 图标
+
+    private const uint SHGFI_ICON = 0x100, SHGFI_SMALLICON = 0x1, SHGFI_USEFILEATTRIBUTES = 0x10;
+    private const uint FILE_ATTRIBUTE_DIRECTORY = 0x10, FILE_ATTRIBUTE_NORMAL = 0x80;
+
+    /// <summary>
+    /// 文件树里的小图标（16×16）：文件夹一个，文件按扩展名各一个。只看名字不读盘，所以缓存按扩展名就够。
+    /// </summary>
+    public static ImageSource? Icon(string path, bool isFolder)
+    {
+        string key = isFolder ? "\\" : Path.GetExtension(path);
+        if (Icons.TryGetValue(key, out var cached))
+        {
+            return cached;
+        }
+        var info = new ShFileInfo();
+        if (SHGetFileInfo(isFolder ? "folder" : "file" + key, isFolder ? FILE_ATTRIBUTE_DIRECTORY : FILE_ATTRIBUTE_NORMAL,
+                ref info, (uint)Marshal.SizeOf<ShFileInfo>(), SHGFI_ICON | SHGFI_SMALLICON | SHGFI_USEFILEATTRIBUTES) == 0
+            || info.Icon == 0)
+        {
+            return null;
+        }
+        try
+        {
+            var image = System.Windows.Interop.Imaging.CreateBitmapSourceFromHIcon(info.Icon, Int32Rect.Empty,
+                System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
+            image.Freeze();
+            return Icons[key] = image;
+        }
+        finally
+        {
+            DestroyIcon(info.Icon);
+        }
+    }
 
     /// <summary>
     /// File system names ignore case, so the cache keys do too.

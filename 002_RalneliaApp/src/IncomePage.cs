@@ -225,7 +225,7 @@ public sealed class IncomePage : UserControl, IPage
 
         var all = new Button { Content = v.IsFeeIncoming ? "全部收齐" : "全部付清", HorizontalAlignment = System.Windows.HorizontalAlignment.Right, Margin = new Thickness(0, 6, 0, 0), IsEnabled = !readOnly };
         // Settles every owed entry of the project in one update, then rebuilds the page.
-        all.Click += (_, _) => { App.Repo.Update(p.Id, IncomeSummary.SettleAll); Refresh(); };
+        all.Click += (_, _) => { App.Repo.Update(p.Id, x => IncomeSummary.SettleAll(x)); Refresh(); };
         box.Children.Add(all);
         _panel.Children.Add(box);
     }

@@ -279,5 +279,75 @@ public partial class MainWindow : Window
         LogInput.KeyDown += LogInput_KeyDown;
         RestoreButton.Click += Restore_Click;
         PurgeButton.Click += Purge_Click;
+
+        // What a XAML would have carried: the window's size, fixed button texts and glyphs, the
+        // grid's own settings and the state before the first reload. Texts that depend on the
+        // project are set in ReloadDetail instead.
+        Width = 1200;
+        Height = 780;
+        MinWidth = 560;
+        MinHeight = 420;
+        WindowStartupLocation = WindowStartupLocation.CenterScreen;
+        SidebarColumn.Width = new GridLength(212);
+        DrawerLineColumn.Width = DrawerColumn.Width = new GridLength(0);
+        DrawerHost.Visibility = Visibility.Collapsed;
+        DrawerLine.SetResourceReference(Border.BackgroundProperty, "LineBrush");
+
+        ArchiveAllButton.Content = "全部归档…";
+        FilterChips.Orientation = Orientation.Horizontal;
+        ShelfEmptyNew.Content = PlusLabel("新建项目");
+        ShelfScroll.VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
+
+        CloseDrawerButton.Content = Ui.Glyph("\uE711", 11);
+        CloseDrawerButton.ToolTip = "关闭";
+        ExpandButton.FontFamily = Ui.IconFont;        // its content is a bare glyph string
+        MoreButton.Content = Ui.Glyph("\uE712", 13);
+        MoreButton.ToolTip = "更多";
+        Detail.VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
+        Detail.AllowDrop = true;                      // links dragged in from a browser
+        MultiPanel.Visibility = Detail.Visibility = Visibility.Collapsed;
+
+        ProgressButton.Content = Ui.Glyph("\uE713", 12);
+        // Progress is 0 to 1.
+        ProgressBar.Maximum = 1;
+        ProgressBar.Height = 4;
+        DeadlineIcon.Content = Ui.Glyph("\uE7C1", 12);
+        JoinScheduleButton.Content = "加入日程";
+        JoinCheckInButton.Content = "加入打卡";
+        StatusDivider.Height = 1;
+
+        ReadOnlyHint.TextWrapping = TextWrapping.Wrap;
+        CueGrid.AutoGenerateColumns = false;
+        CueGrid.CanUserAddRows = false;
+        CueGrid.HeadersVisibility = DataGridHeadersVisibility.Column;
+        CueGrid.AllowDrop = true;                     // rows dragged by their grip
+        // Filled each time it opens, by CueGrid_ContextMenuOpening.
+        CueGrid.ContextMenu = new ContextMenu();
+        FeeFooter.Orientation = Orientation.Horizontal;
+        CourseButton.Content = "课程设置";
+
+        AddNotesButton.Content = PlusLabel("添加备注");
+        NotesText.TextWrapping = TextWrapping.Wrap;
+        NotesBox.AcceptsReturn = true;
+        NotesBox.TextWrapping = TextWrapping.Wrap;
+        notesDone.Content = "完成";
+        NotesEditor.Visibility = Visibility.Collapsed;
+        LogAddButton.Content = "记一条";
+        DeletedActions.Orientation = Orientation.Horizontal;
+        DeletedActions.Visibility = Visibility.Collapsed;
+        RestoreButton.Content = "恢复";
+        PurgeButton.Content = "永久删除…";
+
+        // The toast floats at the bottom of the content column instead of filling it.
+        Toast.HorizontalAlignment = HorizontalAlignment.Center;
+        Toast.VerticalAlignment = VerticalAlignment.Bottom;
+        Toast.Margin = new Thickness(0, 0, 0, 24);
+        Toast.Padding = new Thickness(14, 8, 10, 8);
+        Toast.CornerRadius = new CornerRadius(8);
+        Toast.SetResourceReference(Border.BackgroundProperty, "Bg3");
+        Toast.Visibility = Visibility.Collapsed;
+        ToastText.VerticalAlignment = VerticalAlignment.Center;
+        ToastUndo.Content = "撤销";
+        ToastUndo.Margin = new Thickness(12, 0, 0, 0);
     }
 }

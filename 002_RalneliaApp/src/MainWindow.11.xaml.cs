@@ -42,7 +42,7 @@ public partial class MainWindow : Window
     private void AddLinkViaDialog()
     {
         if (LinkDialog.Ask(this, null) is { } answer)
-            Edit(project => project.AddLink(answer.Item1, answer.Item2), true, null);
+            Edit(project => project.AddLink(answer.Url, answer.Title), true, null);
     }
 
     /// <summary>「添加」按钮：还没选文件夹就先弹选文件夹的小菜单。</summary>
@@ -180,7 +180,7 @@ public partial class MainWindow : Window
     // MARK: 列表
 
     /// <summary>侧栏当前这一项要列哪些项目。</summary>
-    private static Func<Project, bool> NavFilter(NavItem nav, IReadOnlyList<ProjectType> types)
+    internal static Func<Project, bool> NavFilter(NavItem nav, IReadOnlyList<ProjectType> types)
     {
         string FeatureOf(Project p) => p.Feature(TypeOf(p, types));
 
@@ -198,7 +198,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>行的右键菜单：每次打开都按当前选中重列。</summary>
-    private ContextMenu RowMenu(Project p)
+    internal ContextMenu RowMenu(Project p)
     {
         var menu = new ContextMenu();
         // The item list is rebuilt on every open rather than once, so the entries reflect the
@@ -279,5 +279,15 @@ public partial class MainWindow : Window
         void AddAlways(string header, Action act, bool enabled = true)
             => menu.Items.Add(new MenuItem { Header = header, IsEnabled = enabled }
                 .Also(m => m.Click += (_, _) => act()));
+    }
+}
+
+internal static class ObjectExtensions
+{
+    /// <summary>对自己做一件事再把自己交回来，好在初始化式里顺手挂事件。</summary>
+    public static T Also<T>(this T self, Action<T> act)
+    {
+        act(self);
+        return self;
     }
 }

@@ -273,7 +273,7 @@ public partial class MainWindow
     /// <summary>某个导航范围下的项目，按范围排好序。</summary>
     private static List<Project> ProjectsFor(NavItem nav, IReadOnlyList<Project> projects, IReadOnlyList<ProjectType> types)
     {
-        var filtered = projects.Where(p => Scope(nav, p, types));
+        var filtered = projects.Where(NavFilter(nav, types));
         var sorted = IsWorkShelf(nav, types)
             ? ViewPrefs.Sort switch
             {
@@ -393,7 +393,7 @@ public partial class MainWindow
             var tape = ShelfTile.Make(new TodayProject(p, p.Feature(type), type), 252, _selection.Contains(id), details,
                 () => ClickShelfProject(id));
 
-            tape.ContextMenu = ProjectMenu(p);
+            tape.ContextMenu = RowMenu(p);
             // 拖走：已选包含它就一起走
             SidebarView.DragSource(tape, () => new("Ralnelia.ProjectIds",
                 string.Join(",", _selection.Contains(id) ? _selection.ToList() : [id])));

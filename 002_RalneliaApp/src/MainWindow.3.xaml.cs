@@ -43,6 +43,14 @@ public partial class MainWindow
             Reveal(id);
     }
 
+    /// <summary>在某个文件夹里新建：先走到那个文件夹，新项目就落在它里面。</summary>
+    internal void NewProjectIn(string feature, Guid typeId)
+    {
+        if (App.Repo.Types.FirstOrDefault(t => t.Id == typeId) is { } folder)
+            _nav = NavItem.Folder(folder);
+        NewProjectIn(feature);
+    }
+
     void NewProject_Click(object sender, RoutedEventArgs e) =>
         NewProjectIn(_nav.Kind == "feature" ? _nav.Feature : null);
 
@@ -298,7 +306,7 @@ public partial class MainWindow
                 var folder = App.Folders.Get(p.Id);
                 if (folder is not null && Directory.Exists(folder))
                 {
-                    Add("打开文件夹", Ui.IconFolder, () => OpenFolder(folder));
+                    Add("打开文件夹", Ui.IconFolder, () => FileOps.OpenFolder(folder));
                     Add("复制路径", "\uE8C8", () => FileOps.SafeCopy(folder));
                     Add("改个名…", "\uE713", () => RenameFolder(p, folder));
                 }
@@ -312,6 +320,21 @@ public partial class MainWindow
         // Keep something in it; empty menus render as a bare white sliver.
         menu.Items.Add(new MenuItem());
         return menu;
+    }
+
+    /// <summary>给项目在这台电脑上的文件夹改名，关联跟着新名字走。</summary>
+    void RenameFolder(Project p, string folder)
+    {
+        var old = Path.GetFileName(folder.TrimEnd('\\', '/'));
+        if (InputDialog.Ask(this, "文件夹改名", "名称", old, null, null, false) is not { } answer)
+            return;
+        // Rename returns the old path for a blank or unchanged name and null when it failed and
+        // has already said why.
+        if (FileOps.Rename(folder, answer.Item1) is not { } renamed || renamed == folder)
+            return;
+        App.Folders.Set(p.Id, renamed);
+        _scans.Remove(p.Id);
+        ReloadDetail();
     }
 
     /// <summary>Mark every applicable project complete, as one undo step.</summary>

@@ -174,6 +174,29 @@ public partial class MainWindow : Window
         ReloadList();
     }
 
+    /// <summary>相邻两个文件夹换位：往下换就落到它后面，往上换就落到它前面。</summary>
+    private void SwapFolders(ProjectType folder, ProjectType other)
+    {
+        var types = App.Repo.Types.ToList();
+        var after = types.FindIndex(t => t.Id == other.Id) > types.FindIndex(t => t.Id == folder.Id);
+        App.Repo.MoveFolder(folder.Id, other.Id, after);
+        ReloadList();
+    }
+
+    /// <summary>删文件夹：里面的项目回到方向的根，项目本身不动。</summary>
+    private void DeleteFolder(ProjectType folder)
+    {
+        if (App.Repo.IsReadOnly) return;
+        var count = App.Repo.AllProjects.Count(p => p.TypeId == folder.Id);
+        var body = $"删除文件夹「{folder.Title}」？" + (count > 0
+            ? $"\n\n里面的 {count} 个项目会放回「{ProjectType.FeatureTitle(folder.Direction)}」，项目不会删。"
+            : "");
+        if (System.Windows.MessageBox.Show(this, body, "删除文件夹", MessageBoxButton.OKCancel, MessageBoxImage.None) != MessageBoxResult.OK) return;
+        App.Repo.DeleteFolder(folder.Id);
+        ReloadList();
+        ReloadDetail();
+    }
+
     /// <summary>问文件夹名；同一方向里重名就再问一次。取消或留空返回 null。</summary>
     private string AskFolderName(string feature, string title, string initial, Guid? self)
     {

@@ -45,6 +45,8 @@ public partial class MainWindow
         // 米底、墨色的字（钥匙 136/140 色过，侧栏同一回事）。
         var borderInk = Theme.Current.GraphiteDeck ? "F1E6CF" : Theme.Current.Label;
         var ink = Theme.C(Theme.Current.Ink);
+        // The label card's text and lines are the scheme's ink at an alpha out of 255.
+        SolidColorBrush InkBrush(byte alpha) => new(Color.FromArgb(alpha, ink.R, ink.G, ink.B));
         LabelCard.Background = new SolidColorBrush(Theme.C(borderInk));
         var onLabel = InkBrush(255);
 
@@ -110,9 +112,9 @@ public partial class MainWindow
         AutomationProperties.SetName(DeadlineChip, $"{DeadlineLabel.Text}日，{DeadlineChip.Content}");
         if (DetailStatus.DeadlineLeft(p, calendar) is { } left)
         {
-            DeadlineLeft.Text = left.text;
+            DeadlineLeft.Text = left.When;
             // Overdue shows red, and zero or one day left shows yellow.
-            DeadlineLeft.Foreground = left.days < 0 ? Theme.Red : left.days <= 1 ? Theme.Yellow : InkBrush(191);
+            DeadlineLeft.Foreground = left.Days < 0 ? Theme.Red : left.Days <= 1 ? Theme.Yellow : InkBrush(191);
         }
         else DeadlineLeft.Text = "";
 
@@ -167,12 +169,12 @@ public partial class MainWindow
         FolderActionButton.Foreground = onLabel;          // 泪滴白钮（git-diagram-detail.html · .detail__folder）
         FolderActionButton.Background = InkBrush(23);   // 9% 白
         FolderActionButton.Visibility = folder is null ? Visibility.Collapsed : Visibility.Visible;
-        FolderActionButton.Content = folder?.Title;
-        FolderActionButton.ToolTip = folder?.Help;
+        FolderActionButton.Content = folder?.header;
+        FolderActionButton.ToolTip = folder?.tip;
 
         // 打卡面板（钥匙 137/139）：随 IsInCheckIn 显示
         BuildCheckInSection(p, vocab,
-            showCheckIn: course is null && p.CheckInSettings.Enabled && p.IsInCheckIn(vocab),
+            show: course is null && p.CheckInSettings.Enabled && p.IsInCheckIn(vocab),
             editable);
 
         var trimmedNotes = p.Notes.Trim();
@@ -199,7 +201,7 @@ public partial class MainWindow
         // progress source get the "不计入进度" suffix.
         ItemsSummary.Text = course?.IsOngoing == true ? $"已上 {p.DoneCount} 节"
             : !showsCues ? "" : Today.CueSummary(p)
-              + (p.Source != Project.ProgressSource.Cues ? " · 不计入进度" : "");
+              + (p.Source != Project.ProgressSource.Items ? " · 不计入进度" : "");
         ReadOnlyHint.Visibility = course is null ? Visibility.Collapsed : Visibility.Visible;
         ReadOnlyHint.Text = course is null ? "" : CourseSummary(p, course);
         AddCueButton.Content = PlusLabel("添加" + p.Vocabulary.ItemName);
@@ -214,9 +216,9 @@ public partial class MainWindow
         // the totals. For other courses it is CourseOwed, which can differ from the shown fee
         // minus paid. For example, fee 600 and paid 200 show 400 owed only in the first case.
         var owedTotal = totals is { } t
-            ? course is null || course.IsPackage ? t.fee - t.paid : CourseRules.CourseOwed(p)
+            ? course is null || course.IsPackage ? t.Fee - t.Paid : CourseRules.CourseOwed(p)
             : 0;
-        FeeSummary.Text = totals is { } shown ? $"{p.Vocabulary.FeeLabel} ¥{CueRow.FormatMoney(shown.fee)} · {p.Vocabulary.PaidLabel} ¥{CueRow.FormatMoney(shown.paid)}" : "";
+        FeeSummary.Text = totals is { } shown ? $"{p.Vocabulary.FeeLabel} ¥{CueRow.FormatMoney(shown.Fee)} · {p.Vocabulary.PaidLabel} ¥{CueRow.FormatMoney(shown.Paid)}" : "";
         FeeOwed.Visibility = owedTotal > 0 ? Visibility.Visible : Visibility.Collapsed;
         FeeOwed.Text = (course is null ? "" : "已上") + p.Vocabulary.UnpaidLabel + " ¥" + CueRow.FormatMoney(owedTotal);
         // The settle button needs both a positive total and at least one owed item. A positive
@@ -304,7 +306,7 @@ public partial class MainWindow
                 incoming ? "收齐" : "付清", MessageBoxButton.OKCancel, MessageBoxImage.None) != MessageBoxResult.OK)
             return;
         // 一次 Edit 一次保存一条历史：撤销「收齐」一下就回去（钥匙 99 「改的就是动作」）
-        Edit(p => IncomeSummary.SettleAll(p), clearSelection: true, actionName: incoming ? "收齐" : "付清");
+        Edit(p => IncomeSummary.SettleAll(p), label: incoming ? "收齐" : "付清");
         ShowUndoToast(incoming ? "已收齐" : "已付清");
     }
 
@@ -339,7 +341,7 @@ public partial class MainWindow
                 AutomationProperties.SetName(del, $"删掉进度记录：{e.Text}");
                 // The delete captures the entry Id rather than the entry object, because Edit
                 // hands the lambda its own project and the log entry must be found there.
-                del.Click += (_, _) => Edit(p => p.RemoveLog(id), clearSelection: true, actionName: "删一条进度记录");
+                del.Click += (_, _) => Edit(p => p.RemoveLog(id), label: "删一条进度记录");
                 DockPanel.SetDock(del, Dock.Right);
                 row.Children.Add(del);
             }
@@ -361,7 +363,7 @@ public partial class MainWindow
         // Edit call.
         var text = LogInput.Text.Trim();
         if (text.Length == 0 || Selected is not { } p) return;
-        Edit(pr => pr.AddLog(text), clearSelection: true, actionName: "记一条进度");
+        Edit(pr => pr.AddLog(text), label: "记一条进度");
         LogInput.Clear();
         LogExpander.IsExpanded = true;   // 记了一条就别再叠起来（钥匙 99：动作有可见的后果）
     }

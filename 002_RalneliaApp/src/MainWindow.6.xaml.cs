@@ -31,7 +31,7 @@ public partial class MainWindow
             switch (key)
             {
                 case "schedule":
-                    var schedule = tn(columns.Title(key), "Schedule", 150, true, false);
+                    var schedule = TextColumn(columns.Title(key), "Schedule", 150, true, false);
                     schedule.CellStyle = new Style(typeof(DataGridCell), CueGrid.CellStyle)
                     {
                         Setters = { new Setter(ToolTipProperty, "点一下排日期"),
@@ -42,22 +42,22 @@ public partial class MainWindow
                     CueGrid.Columns.Add(schedule);
                     break;
                 case "duration":
-                    CueGrid.Columns.Add(tn(columns.Title(key), "Duration", 72, false, false));
+                    CueGrid.Columns.Add(TextColumn(columns.Title(key), "Duration", 72, false, false));
                     break;
                 case "done":
-                    CueGrid.Columns.Add(tn(columns.Title(key), "Done", 64, true, false));
+                    CueGrid.Columns.Add(TextColumn(columns.Title(key), "Done", 64, true, false));
                     break;
                 case "person":
-                    CueGrid.Columns.Add(tn(columns.Title(key), "Person", 1, false, true));
+                    CueGrid.Columns.Add(TextColumn(columns.Title(key), "Person", 1, false, true));
                     break;
                 case "place":
-                    CueGrid.Columns.Add(tn(columns.Title(key), "Place", 1, false, true));
+                    CueGrid.Columns.Add(TextColumn(columns.Title(key), "Place", 1, false, true));
                     break;
                 case "version":
-                    CueGrid.Columns.Add(tn(columns.Title(key), "Version", 52, true, false));
+                    CueGrid.Columns.Add(TextColumn(columns.Title(key), "Version", 52, true, false));
                     break;
                 case "note":
-                    CueGrid.Columns.Add(tn(columns.Title(key), "Note", 2, false, true));
+                    CueGrid.Columns.Add(TextColumn(columns.Title(key), "Note", 2, false, true));
                     break;
                 default:
                     // A key that names neither a built-in column nor an existing custom one adds
@@ -78,7 +78,7 @@ public partial class MainWindow
                             // below.
                             break;
                         }
-                        var custom = tn(col.Name, path, col.Kind == "text" ? 1.5 : 96, false, col.Kind == "text");
+                        var custom = TextColumn(col.Name, path, col.Kind == "text" ? 1.5 : 96, false, col.Kind == "text");
                         if (col.Kind == "date")
                             custom.CellStyle = new Style(typeof(DataGridCell), CueGrid.CellStyle)
                             {
@@ -101,7 +101,7 @@ public partial class MainWindow
             CueGrid.Columns.Add(StageColumn(p, editable));
             if (columns.ShowFee)
             {
-                var fee = tn(columns.Title("fee"), "Fee", 76, false, false);
+                var fee = TextColumn(columns.Title("fee"), "Fee", 76, false, false);
                 ((DataGridBoundColumn)fee).ElementStyle = CellText(mono: true, align: TextAlignment.Right);
                 CueGrid.Columns.Add(fee);
             }
@@ -142,12 +142,12 @@ public partial class MainWindow
         // they stay on the left.
         if (columns.ShowNumber)
         {
-            var number = tn(columns.Title("number"), "Number", 44, false, false);
+            var number = TextColumn(columns.Title("number"), "Number", 44, false, false);
             ((DataGridBoundColumn)number).ElementStyle = CellText(mono: true, align: TextAlignment.Center, Theme.Accent);
             CueGrid.Columns.Add(number);
         }
 
-        var title = tn("名称", "Title", 2, false, true);
+        var title = TextColumn("名称", "Title", 2, false, true);
         ((DataGridBoundColumn)title).ElementStyle = CellText();   // vertically centred, ellipsis
         // Adding a trigger here works only because CellText returns a new, unused Style on every
         // call. A shared or already-applied style would be sealed and reject the change.

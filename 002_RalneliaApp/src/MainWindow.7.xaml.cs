@@ -382,7 +382,7 @@ public partial class MainWindow : Window
         menu.Items.Add(new Separator());
         if (sel.Course != null)
         {
-            if (!g) AddItem("从这节起结课…", () => EndCourseFrom(rows[0].Id), writable);
+            if (!g) AddItem("从这节起结课…", () => EndCourse_Click(null, null), writable);
             AddItem(g ? $"删除 {rows.Count} 节课…" : "删除这节课…", () => DeleteCue_Click(null, null), writable, "Delete");
             return;
         }

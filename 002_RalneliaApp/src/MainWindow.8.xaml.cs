@@ -67,6 +67,15 @@ public partial class MainWindow
         return (target, e.GetPosition(target_row).Y > target_row.ActualHeight / 2);
     }
 
+    /// <summary>往上找最近的 T（含自己）；找不到回 null。</summary>
+    private static T? FindParent<T>(DependencyObject? child) where T : DependencyObject
+    {
+        // A Run or other text element is not a Visual, so its parent comes from the logical tree.
+        while (child != null && child is not T)
+            child = child is Visual ? VisualTreeHelper.GetParent(child) : LogicalTreeHelper.GetParent(child);
+        return child as T;
+    }
+
     private void CueGrid_DragOver(object sender, DragEventArgs e)
     {
         // Other drag data, such as URLs from a browser, is left unhandled so it can reach handlers
@@ -287,7 +296,7 @@ public partial class MainWindow
                 HorizontalAlignment = HorizontalAlignment.Left, IsEnabled = editable,
                 ToolTip = "也可以从浏览器把网址拖进来"
             };
-            empty.Click += (_, _) => AddLink();
+            empty.Click += (_, _) => AddFolderLink(empty, root);
             FilesHost.Content = empty;
             return;
         }
@@ -302,7 +311,7 @@ public partial class MainWindow
                 Width = 22, Height = 20, Foreground = Theme.Text2, ToolTip = "更多"
             };
             AutomationProperties.SetName(more, "文件夹的更多操作");
-            more.Click += (_, _) => ShowFolderMenu(sender: more);
+            more.Click += (_, _) => MoreMenu(more, root, exists, editable);
             DockPanel.SetDock(more, Dock.Right);
             head.Children.Add(more);
             var open = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
@@ -368,9 +377,9 @@ public partial class MainWindow
                         FontWeight = System.Windows.FontWeights.Normal, Foreground = Theme.Text3,
                         HorizontalAlignment = HorizontalAlignment.Left
                     };
-                    // Toggling only flips a view flag and rebuilds the detail pane; nothing is
+                    // Toggling only flips a view flag and rebuilds the folder part; nothing is
                     // saved.
-                    more_h.Click += (_, _) => { _showingHidden = !_showingHidden; ReloadDetail(); };
+                    more_h.Click += ToggleShowingHidden_Click;
                     list.Children.Add(more_h);
                     if (_showingHidden)
                         foreach (var item in hidden)
@@ -378,7 +387,7 @@ public partial class MainWindow
                             var row = new DockPanel { Margin = new Thickness(12, 3, 0, 3) };
                             var show = new Button { Content = "取消隐藏", Style = (Style)FindResource("Compact") };
                             show.Click += (_, _) =>
-                                Edit(_ => App.Marks.SetHidden(p.Id, item, false), label: "取消隐藏");
+                                Edit(_ => App.Marks.SetHidden(p.Id, [item], false), label: "取消隐藏");
                             DockPanel.SetDock(show, Dock.Right);
                             row.Children.Add(show);
                             var mark = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
@@ -401,7 +410,7 @@ public partial class MainWindow
                 FontWeight = System.Windows.FontWeights.Normal, Foreground = Theme.Accent,
                 HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 6, 0, 0)
             };
-            add.Click += (_, _) => AddLink();
+            add.Click += (_, _) => AddFolderLink(add, root);
             list.Children.Add(add);
         }
         FilesHost.Content = new Border { Child = list, Padding = new Thickness(10), CornerRadius = new CornerRadius(9), Background = Theme.Bg2 };

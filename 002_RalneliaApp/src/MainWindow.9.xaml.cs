@@ -149,7 +149,7 @@ public partial class MainWindow : Window
             edit.Click += (_, _) =>
             {
                 if (LinkDialog.Ask(this, link) is { } answer)
-                    Edit(project => project.UpdateLink(link.Id, answer.Title, answer.Url));
+                    Edit(project => project.UpdateLink(link.Id, answer.Url, answer.Title));
             };
             var remove = new MenuItem { Header = "删除" };
             remove.Click += (_, _) => Edit(project => project.RemoveLink(link.Id));
@@ -312,7 +312,7 @@ public partial class MainWindow : Window
             c.ScheduleEnd = cue.ScheduleEnd;
             c.ScheduleTimed = cue.ScheduleTimed;
             project.Touch();
-        }, description: $"给「{(cue.Title.Length > 0 ? cue.Title : cue.Number)}」排日期");
+        }, label: $"给「{(cue.Title.Length > 0 ? cue.Title : cue.Number)}」排日期");
 
         // Re-read from the db the edit just wrote: moving one session of a recurring 课 is a
         // different kind of change, and it belongs in its own undo step.
@@ -329,7 +329,7 @@ public partial class MainWindow : Window
                 "改上课时间", MessageBoxButton.YesNo, MessageBoxImage.None) != MessageBoxResult.Yes)
             return;
         // This is a separate Edit, so it undoes on its own without undoing the date change.
-        Edit(project => CourseRules.SplitSlot(project, cueId, null), description: "改上课时间");
+        Edit(project => CourseRules.SplitSlot(project, cueId, null), label: "改上课时间");
     }
 
     private void Columns_Click(object sender, RoutedEventArgs e)
@@ -344,16 +344,14 @@ public partial class MainWindow : Window
             // The done column holds a date, so its title gets the date suffix.
             var title = key == "done" ? columns.Title("done") + "日期" : columns.Title(key);
             var item = new MenuItem { Header = title, IsCheckable = true, IsChecked = p.Vocabulary.ShownColumns.Contains(key) };
-            item.Click += (_, _) => Edit(project => project.Vocabulary.ShownColumns = columns.Toggle(key),
-                new ProjectViewState(this));
+            item.Click += (_, _) => ToggleColumnItem(item, key, title);
             menu.Items.Add(item);
         }
         menu.Items.Add(new Separator());
         // A single toggle shows or hides both the fee and the paid columns.
         var money = new MenuItem { Header = $"{p.Vocabulary.FeeLabel}和{p.Vocabulary.PaidLabel}",
             IsCheckable = true, IsChecked = p.Vocabulary.ShownColumns.Contains("fee") };
-        money.Click += (_, _) => Edit(project => project.Vocabulary.ShownColumns = columns.Toggle("fee"),
-            new ProjectViewState(this));
+        money.Click += ToggleFeeColumns_Click;
         menu.Items.Add(money);
         menu.Items.Add(new Separator());
 
@@ -361,16 +359,11 @@ public partial class MainWindow : Window
         {
             var actions = new MenuItem { Header = $"{custom.Name}（{KindName(custom.Kind)}）" };
             var shown = new MenuItem { Header = "显示", IsCheckable = true, IsChecked = p.Vocabulary.ShownColumns.Contains(custom.Key) };
-            shown.Click += (_, _) => Edit(project => project.Vocabulary.ShownColumns = columns.Toggle(custom.Key),
-                new ProjectViewState(this));
+            shown.Click += (_, _) => ToggleCustomColumnItem(custom);
             var rename = new MenuItem { Header = "改名…" };
-            rename.Click += (_, _) =>
-            {
-                var name = ProjectsView.CustomColumnDialog.AskName(this, custom.Name);
-                if (name != null) Edit(project => project.RenameCustomColumn(custom.Key, name));
-            };
+            rename.Click += (_, _) => RenameCustomColumnItem(custom);
             var remove = new MenuItem { Header = "删除这一列…" };
-            remove.Click += (_, _) => DeleteCustomColumn(custom);
+            remove.Click += (_, _) => DeleteCustomColumnItem(custom);
             actions.Items.Add(shown);
             actions.Items.Add(rename);
             actions.Items.Add(remove);
@@ -378,7 +371,7 @@ public partial class MainWindow : Window
         }
 
         var add = new MenuItem { Header = "＋ 加一列…" };
-        add.Click += (_, _) => AddCustomColumn();
+        add.Click += AddColumn_Click;
         menu.Items.Add(add);
 
         var rename2 = new MenuItem { Header = "改常用列的名字" };
@@ -386,7 +379,7 @@ public partial class MainWindow : Window
         foreach (var key in new[] { "schedule", "person", "fee", "duration", "place", "number", "version", "note" })
         {
             var item = new MenuItem { Header = columns.Title(key) + "…" };
-            item.Click += (_, _) => Rename(key);
+            item.Click += (_, _) => RenameColumnItem(columns, key);
             rename2.Items.Add(item);
         }
         menu.Items.Add(rename2);

@@ -23,7 +23,7 @@ public partial class MainWindow : Window
     private readonly DispatcherTimer _toastTimer = new();
     private Action? _toastUndo;
     private bool _loading;
-    private readonly DispatcherTimer _statusTimer = new();
+    private readonly DispatcherTimer _statusTimer = new() { Interval = TimeSpan.FromSeconds(30) };
     private Guid? _gridProjectId;
     private CueColumns? _columns;
     private string? _columnLayout;
@@ -39,7 +39,7 @@ public partial class MainWindow : Window
     private bool _reloadAfterEdit;
     private FolderTree? _tree;
     private bool _showingHidden;
-    private readonly Dictionary<Guid, (string path, FolderScan scan)> _scans = new();
+    private readonly Dictionary<Guid, (string Root, FolderScan Scan)> _scans = new();
     private readonly HashSet<Guid> _scanning = new();
     private readonly HashSet<Guid> _scanAgain = new();
 
@@ -55,7 +55,7 @@ public partial class MainWindow : Window
         // the share entry is added directly and stays enabled.
         var editable = !App.Repo.IsReadOnly && !p.IsDeleted;
         var menu = new System.Windows.Controls.ContextMenu { PlacementTarget = MoreButton, Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom };
-        Menu("项目设置…", () => OpenProjectDetails(p), enabled: true);
+        Menu("项目设置…", () => ProjectSettings_Click(MoreButton, new RoutedEventArgs()), enabled: true);
         if (p.CountedItems.Any())
         {
             var share = new System.Windows.Controls.MenuItem { Header = "分享进度…" };
@@ -74,20 +74,46 @@ public partial class MainWindow : Window
         menu.Items.Add(new System.Windows.Controls.Separator());
         if (CourseRules.CanStartCourseSettings(p))
         {
-            Menu("按学期排课…", () => EditCourseCustomization(p.Id), enabled: true);
+            Menu("按学期排课…", StartCourseByTerm, enabled: true);
             menu.Items.Add(new System.Windows.Controls.Separator());
         }
-        if (p.Status == "done") Menu("恢复进行中", () => SetProjectDone(p.Id, false), true);
-        else Menu("标记完成", () => MarkDone(p.Id), true);
-        if (!p.IsArchived) Menu("归档…", () => ArchiveOne(p.Id, p.Name), true);
+        if (p.Status == "done") Menu("恢复进行中", RestoreInProgress, true);
+        else Menu("标记完成", () => MarkDone([p.Id]), true);
+        if (!p.IsArchived) Menu("归档…", () => Archive_Click(MoreButton, new RoutedEventArgs()), true);
         menu.Items.Add(new System.Windows.Controls.Separator());
-        Menu("删除…", () => DeleteOne(p.Id, p.Name), true);
+        Menu("删除…", () => Trash_Click(MoreButton, new RoutedEventArgs()), true);
         menu.IsOpen = true;
 
         void Menu(string header, Action action, bool enabled)
         {
             menu.Items.Add(MenuEntry(header, action, enabled && editable));
         }
+    }
+
+    /// <summary>菜单里的一项：点了就做。</summary>
+    private static System.Windows.Controls.MenuItem MenuEntry(string header, Action action, bool enabled)
+    {
+        var item = new System.Windows.Controls.MenuItem { Header = header, IsEnabled = enabled };
+        item.Click += (_, _) => action();
+        return item;
+    }
+
+    /// <summary>分享进度：先看一眼进度卡，在预览里复制。</summary>
+    private void OpenSharePreview(Guid id) => new ShareProgressWindow(id) { Owner = this }.ShowDialog();
+
+    /// <summary>改交付/截止日（点日期或它前面的图标）；清空就是不设。</summary>
+    private void DeadlineChip_Click(object sender, RoutedEventArgs e)
+    {
+        CommitPendingEdits();
+        if (Selected is not { } p) return;
+        var label = p.Feature(TypeOf(p)) == "work" ? "交付日" : "截止日";
+        var ask = DateDialog.Ask(this, "改" + label, $"{label}（清空就是不设）", "", p.Deadline?.ToLocalTime().Date);
+        if (!ask.Confirmed) return;
+        // Same conversion as joining the schedule: the picked local day is stored as UTC.
+        var deadline = ask.Value?.Date is { } d ? DateTime.SpecifyKind(d, DateTimeKind.Local).ToUniversalTime() : (DateTime?)null;
+        if (deadline == p.Deadline) return;
+        Edit(x => { x.Deadline = deadline; x.Touch(); }, true, "改" + label);
+        ReloadList();
     }
 
     private void JoinSchedule_Click(object sender, RoutedEventArgs e)
@@ -105,7 +131,7 @@ public partial class MainWindow : Window
         // Joining or leaving the schedule changes which columns apply, so the cached column layout
         // is dropped to force a rebuild.
         _columnLayout = null;
-        Edit(x => x.JoinSchedule(deadline), track: true, "加入日程");
+        Edit(x => x.JoinSchedule(deadline), true, "加入日程");
         ShowUndoToast("已加入日程");
         ReloadList();
     }
@@ -120,7 +146,7 @@ public partial class MainWindow : Window
         var body = $"退出日程？\n\n交付日{(shared > 0 ? $"和 {shared} 条{p.Vocabulary.ItemName}上排的日期" : "")}会清掉，日历里不再有它。可以撤销。";
         if (MessageBox.Show(this, body, "退出日程", MessageBoxButton.OKCancel) != MessageBoxResult.OK) return;
         _columnLayout = null;
-        Edit(x => x.LeaveSchedule(type), track: true, "退出日程");
+        Edit(x => x.LeaveSchedule(type), true, "退出日程");
         ShowUndoToast("已退出日程");
         ReloadList();
     }
@@ -138,7 +164,7 @@ public partial class MainWindow : Window
         var body = "退出打卡？\n\n项目不再出现在打卡页里。打卡记录会留着，重新加入还在。可以撤销。";
         if (MessageBox.Show(this, body, "退出打卡", MessageBoxButton.OKCancel) != MessageBoxResult.OK) return;
         var type = TypeOf(p);
-        Edit(x => x.LeaveCheckIn(type), track: true, "退出打卡");
+        Edit(x => x.LeaveCheckIn(type), true, "退出打卡");
         ShowUndoToast("已退出打卡");
         ReloadList();
     }
@@ -160,7 +186,7 @@ public partial class MainWindow : Window
                 var type = TypeOf(p);
                 var cue = p.Items.First(c => c.Id == cueId);
                 var label = Today.ItemLabel(p, cue, DateTime.Now);
-                Edit(x => x.CompleteCue(cueId), track: true, $"「{label}」推进一步");
+                Edit(x => x.AdvanceCue(cueId, type), true, $"「{label}」推进一步");
                 // The toast reads the project back after the edit so the stage title it names is
                 // the one the cue moved to, not the one before.
                 if (App.Repo.Get(p.Id) is { } updated &&
@@ -254,7 +280,7 @@ public partial class MainWindow : Window
             };
             plus.Click += (_, _) =>
             {
-                Edit(x => x.CheckIn(), track: true, "打卡");
+                Edit(x => x.CheckIn(), true, "打卡");
                 ShowUndoToast($"「{p.Name}」今天已打卡");
                 ReloadList();
             };

@@ -189,9 +189,9 @@ public sealed class SchedulePage : UserControl, IPage
         var inMonth = day.Month == _month.Month;
         var isToday = day == DateTime.Today;
         var selected = day == _selectedDay;
-        var deadlines = events.Where(e => e.Kind == CalendarEventKind.Due).ToList();
+        var deadlines = events.Where(e => e.Kind == CalendarEventKind.Deadline).ToList();
         var busy = ScheduleCalendar.Busy(events);
-        var checkInDays = events.Count(e => e.Kind == CalendarEventKind.CheckInDay);
+        var checkInDays = events.Count(e => e.Kind == CalendarEventKind.Done);
 
         var inner = new DockPanel { LastChildFill = false, MinHeight = 64 };
 
@@ -503,14 +503,14 @@ public sealed class SchedulePage : UserControl, IPage
         {
             var header = Ui.IconText(kind switch
             {
-                CalendarEventKind.Due => "\uE7C1",
-                CalendarEventKind.CheckInDay => "\uE73E",
+                CalendarEventKind.Deadline => "\uE7C1",
+                CalendarEventKind.Done => "\uE73E",
                 _ => "\uE787",
             }, group, 11);
             header.Margin = new Thickness(0, 12, 0, 6);
             foreach (var t in header.Children.OfType<TextBlock>())
-                t.Foreground = kind == CalendarEventKind.Due ? Theme.Text
-                    : kind == CalendarEventKind.CheckInDay ? Theme.Green : Theme.Yellow;
+                t.Foreground = kind == CalendarEventKind.Deadline ? Theme.Text
+                    : kind == CalendarEventKind.Done ? Theme.Green : Theme.Yellow;
             ((TextBlock)header.Children[1]).FontWeight = FontWeights.SemiBold;
             ((TextBlock)header.Children[1]).FontSize = 11;
             left.Children.Add(header);

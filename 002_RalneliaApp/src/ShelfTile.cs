@@ -15,7 +15,7 @@ internal static class ShelfTile
         var bankType = App.Repo.Types.FirstOrDefault(x => x.Id == p.TypeId);
         // Types that are missing or are the root type fall back to the feature's own title.
         var typeName = bankType is null || bankType.IsRoot ? ProjectType.FeatureTitle(t.Feature) : bankType.Title;
-        string summary = p.Source == Project.ProgressSource.CheckInJob
+        string summary = p.Source == Project.ProgressSource.CheckIn
             ? Today.CheckInSummary(p)
             : p.Items.Count > 0 ? Today.CueSummary(p) : "";
         // Archived projects show when they were archived; otherwise a date appears only for active
@@ -26,14 +26,14 @@ internal static class ShelfTile
         // Empty parts are dropped so the separator never dangles.
         string facts = string.Join(" · ", new[] { summary, deadline }.Where(s => s.Length > 0));
         return new TapeInfo(
-            title: p.Name.Length == 0 ? "未命名项目" : p.Name,
-            subtitle: typeName,
-            facts: facts,
-            progress: p.Progress,
-            accent: p.ColorHexFor(t.Type),
-            focused: p.IsFocused,
-            overdue: Today.IsOverdue(p, now),
-            reels: p.Source is not Project.ProgressSource.Manual);
+            Name: p.Name.Length == 0 ? "未命名项目" : p.Name,
+            Kind: typeName,
+            Summary: facts,
+            Progress: p.Progress,
+            ColorHex: p.ColorHexFor(t.Type),
+            Focused: p.IsFocused,
+            Overdue: Today.IsOverdue(p, now),
+            HasProgress: p.Source is not Project.ProgressSource.Manual);
     }
 
     /// <summary>A shelf card: <see cref="CassetteTape"/> plus optional details; the whole card is clickable.</summary>

@@ -385,6 +385,32 @@ internal static partial class ShellKit
     [DllImport("user32.dll")] static extern bool GetCursorPos(out NativePoint point);
     [DllImport("user32.dll")] static extern bool GetWindowRect(nint hwnd, out NativeRect rect);
 
+    const int WM_INITMENUPOPUP = 0x0117, WM_DRAWITEM = 0x002B, WM_MEASUREITEM = 0x002C, WM_MENUCHAR = 0x0120;
+
+    /// <summary>
+    /// 窗口消息钩子：系统右键菜单开着时，把子菜单展开、自绘（「发送到」「打开方式」的图标）这几条消息
+    /// 转给当前的 IContextMenu3 / IContextMenu2，否则这些子菜单是空的。菜单没开就什么都不做。
+    /// </summary>
+    public static nint MenuHook(nint hwnd, int msg, nint wParam, nint lParam, ref bool handled)
+    {
+        if (_active is null || msg is not (WM_INITMENUPOPUP or WM_DRAWITEM or WM_MEASUREITEM or WM_MENUCHAR)) return nint.Zero;
+        try
+        {
+            // The casts query the shell object for the newer interfaces; a handler that has neither
+            // leaves the message to the window.
+            if (_active is IContextMenu3 menu3)
+            {
+                if (menu3.HandleMenuMsg2((uint)msg, wParam, lParam, out nint result) != 0) return nint.Zero;
+                handled = true;
+                return result;
+            }
+            if (_active is IContextMenu2 menu2 && msg != WM_MENUCHAR && menu2.HandleMenuMsg((uint)msg, wParam, lParam) == 0)
+                handled = true;
+        }
+        catch (COMException) { }
+        return nint.Zero;
+    }
+
     /// <summary>显示系统右键菜单（含扩展菜单项）；rename 为在本应用内发起就地重命名。</summary>
     public static void ShowMenu(Window owner, string folder, IReadOnlyList<string> paths,
         Point screen, IReadOnlyList<MenuItem> own, Action<string>? rename)
@@ -760,6 +786,10 @@ internal static partial class ShellKit
         [PreserveSig] int HandleMenuMsg(uint msg, nint wParam, nint lParam);
         [PreserveSig] int HandleMenuMsg2(uint msg, nint wParam, nint lParam, out nint result);
     }
+
+    /// <summary>系统的拖放图像助手（CLSID_DragDropHelper），拿来当 IDropTargetHelper 用。</summary>
+    [ComImport, Guid("4657278A-411B-11D2-839A-00C04FD918D0")]
+    class DragDropHelper { }
 
     [ComImport, Guid("4657278B-411B-11D2-839A-00C04FD918D0"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     interface IDropTargetHelper

@@ -85,6 +85,17 @@ internal sealed partial class SidebarView : DockPanel
     string FeatureOf(Project p) => p.Feature(TypeOf(p));
     int Count(NavItem item, DateTime now) => _projects.Count(p => Includes(item, p, now));
 
+    /// <summary>
+    /// 这一行数的是哪些项目：项目架那几种和架子上列的一样（MainWindow.NavFilter）；今天数今日队列里排着的，
+    /// 收支数收支页上还欠着钱的。
+    /// </summary>
+    bool Includes(NavItem item, Project p, DateTime now) => item.Kind switch
+    {
+        "today" => Today.GroupOf(new TodayProject(p, FeatureOf(p), TypeOf(p)), now) is not null,
+        "income" => IncomeSummary.Make([p]) is var income && income.Owing.Count + income.Paying.Count > 0,
+        _ => MainWindow.NavFilter(item, _types)(p),
+    };
+
     public void Rebuild()
     {
         // The project and type lists are refreshed first because all three builders read them.
@@ -395,7 +406,7 @@ internal sealed partial class SidebarView : DockPanel
             var meta = new TextBlock
             {
                 Text = hint.Text, FontSize = 10,
-                Foreground = hint.Red ? Theme.Red : Theme.Text3,
+                Foreground = hint.Overdue ? Theme.Red : Theme.Text3,
                 Margin = new Thickness(4, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center,
             };
             Grid.SetColumn(meta, 2);

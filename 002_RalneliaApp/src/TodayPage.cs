@@ -224,7 +224,7 @@ public sealed class TodayPage : UserControl, IPage
             });
         }
         if (Today.NextStep(p, now, true) is { } next)
-            Step(primary.Kind == TodayActionKind.Check ? "今天" : "下一条", next.Item1, next.Item2);
+            Step(primary.Kind == TodayActionKind.CheckIn ? "今天" : "下一条", next.Item1, next.Item2);
         else if (Today.AwaitingDone(p))
             Step("下一条", "都做完了", "标记完成就收起来");
         if (_justDone is (var id, var flash, _) && id == p.Id)
@@ -378,13 +378,13 @@ public sealed class TodayPage : UserControl, IPage
             foreach (var entry in displayed)
             {
                 var p = entry.Item.Project;
-                Brush? reasonBrush = entry.Group == TodayGroup.WaitingUser
+                Brush? reasonBrush = entry.Group is TodayGroup.Overdue or TodayGroup.Deadline
                     ? Today.IsOverdue(p, now) ? Theme.Red : Today.DueSoon(p, now) ? Theme.Yellow : null
                     : null;
                 _panel.Children.Add(Row(p.Id, ColorOf(p, types), (p.IsFocused ? "★ " : "") + p.Name,
                     Today.RowText(p, now), entry.Reason,
                     isCurrent: p.Id == current.Project.Id, reasonBrush: reasonBrush,
-                    dim: entry.Group == TodayGroup.Waiting));
+                    dim: entry.Group == TodayGroup.Later));
             }
             var hidden = progressing.Count - displayed.Count;
             if (hidden > 0)
@@ -635,7 +635,7 @@ public sealed class TodayPage : UserControl, IPage
         _selectedId = p.Id;
         switch (action.Kind)
         {
-            case TodayActionKind.Record:
+            case TodayActionKind.Advance:
                 var cue = action.Cue!;
                 var old = p.StageIndex(cue);
                 var title = p.Vocabulary.Title(old < p.Vocabulary.LastIndex ? old + 1 : old);
@@ -657,7 +657,7 @@ public sealed class TodayPage : UserControl, IPage
                 };
                 clearTimer.Start();
                 break;
-            case TodayActionKind.Check:
+            case TodayActionKind.CheckIn:
                 App.Repo.Update(p.Id, x => x.CheckIn());
                 break;
             default: // 待办：标记完成
@@ -680,14 +680,14 @@ public sealed class TodayPage : UserControl, IPage
         var p = t.Project;
         switch (Today.BackAction(p, Now))
         {
-            case { Kind: TodayBackKind.UndoCue, Cue: var cue }:
+            case { Kind: TodayBackKind.Regress, Cue: var cue }:
                 App.Repo.Update(p.Id, x =>
                 {
                     var c = x.Items.FirstOrDefault(i => i.Id == cue.Id);
                     if (c != null && x.StageIndex(c) > 0) x.SetCueStage(c.Id, x.StageIndex(c) - 1);
                 });
                 break;
-            case { Kind: TodayBackKind.UndoCheck }:
+            case { Kind: TodayBackKind.Uncheck }:
                 App.Repo.Update(p.Id, x => x.RemoveCheckIn(LocalDays.Today));
                 break;
             default:

@@ -300,6 +300,9 @@ internal static class Ui
     public static readonly System.Windows.Media.FontFamily IconFont =
         new("Segoe Fluent Icons, Segoe MDL2 Assets");
 
+    /// <summary>菜单里用的字形：星标（空心星，和侧栏「星标」一行一样）、文件夹（和侧栏文件夹一样）。</summary>
+    public const string IconStar = "\uE734", IconFolder = "\uE8B7";
+
     /// <summary>
     /// The stage's own colour: the first stage uses 'Text3', the last uses green, the ones between
     /// cycle a palette that depends on the current theme.

@@ -1,3 +1,4 @@
+using Ralnelia.Core.Model;
 using Ralnelia.Core.Storage;
 
 namespace Ralnelia.Core.Tests;
@@ -16,6 +17,17 @@ public sealed class TempLibrary : IDisposable
 
     /// <summary>A fresh repository over the same folder, as the next start would read it.</summary>
     public ProjectRepository Open() => Repo = new ProjectRepository(new LibraryStore(Directory));
+
+    /// <summary>The today rows of the projects not deleted, each with its type (MainWindow.TodayItems).</summary>
+    public List<TodayProject> Items()
+    {
+        var types = Repo.Types;
+        return [.. Repo.AllProjects.Where(p => !p.IsDeleted).Select(p =>
+        {
+            var type = types.FirstOrDefault(t => t.Id == p.TypeId) ?? types[0];
+            return new TodayProject(p, p.Feature(type), type);
+        })];
+    }
 
     public void Dispose()
     {

@@ -171,9 +171,9 @@ public static class ArchiveRules
         if (p.Notes.Length > 0) lines.AddRange(new[] { "", "## 备注", "", p.Notes });
 
         lines.AddRange(new[] { "", "## 进度记录", "" });
-        // The log is reversed, so the newest entry comes first; this assumes it is stored oldest
-        // first. Progress is a fraction, so 0.375 rounds to 38%.
-        lines.AddRange(Enumerable.Reverse(p.Log).Select(l =>
+        // The log is stored newest first (AddLog inserts at the front), and the summary keeps that
+        // order. Progress is a fraction, so 0.375 rounds to 38%.
+        lines.AddRange(p.Log.Select(l =>
             $"- {fmt(l.Date)}  {l.Text}（{(int)Math.Round(l.Progress * 100)}%）"));
 
         if (scan is not null && (scan.Sessions.Count > 0 || scan.Deliveries.Count > 0))

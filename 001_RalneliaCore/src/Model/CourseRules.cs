@@ -274,7 +274,7 @@ public static class CourseRules
             DateTime? at;
             if (!cue.ScheduleTimed)
                 at = Today.DayRange(cue) is { } day
-                    ? DateTime.SpecifyKind(day.Item2, DateTimeKind.Local).ToUniversalTime()
+                    ? DateTime.SpecifyKind(day.Item2.AddDays(1), DateTimeKind.Local).ToUniversalTime()
                     : null;
             else
                 at = cue.ScheduleEnd ?? cue.ScheduleStart;

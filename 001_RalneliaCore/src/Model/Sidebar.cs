@@ -30,6 +30,18 @@ public static class Sidebar
     }
 
     /// <summary>
+    /// 把拖着的项目放到 target 前面，返回整组的新顺序；拖到自己身上不动，target 不在组里就接到最后。
+    /// </summary>
+    public static List<Guid> Drop(IReadOnlyList<Guid> group, IReadOnlyCollection<Guid> moving, Guid target)
+    {
+        if (moving.Contains(target)) return [.. group];
+        var order = group.Where(id => !moving.Contains(id)).ToList();
+        var at = order.IndexOf(target);
+        order.InsertRange(at < 0 ? order.Count : at, moving);
+        return order;
+    }
+
+    /// <summary>
     /// 次级的时间小字：签到型看今天打没打，其余看「当前 item 的安排日 → 截止」。没东西就返回 null。
     /// 天数相对于 now 计算。
     /// </summary>

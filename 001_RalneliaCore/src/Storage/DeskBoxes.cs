@@ -67,7 +67,7 @@ public static class DeskBoxes
     /// </summary>
     public static int NaturalCompare(string a, string b)
     {
-        int i = 0, j = 0;
+        int i = 0, j = 0, pad = 0;
         for (; i < a.Length && j < b.Length;)
         {
             if (char.IsAsciiDigit(a[i]) && char.IsAsciiDigit(b[j]))
@@ -86,9 +86,9 @@ public static class DeskBoxes
                 if (x.Length != y.Length) return x.Length.CompareTo(y.Length);
                 var c = string.CompareOrdinal(x, y);
                 if (c != 0) return c;
-                // Same value, different zero padding: the shorter run wins, so "2 A" reads before
-                // "02 A".
-                if (i - ia != j - jb) return (i - ia).CompareTo(j - jb);
+                // Same value, different zero padding: the first such run is kept to break a tie at
+                // the end, where the shorter run wins, so "2 A" reads before "02 A".
+                if (pad == 0) pad = (i - ia).CompareTo(j - jb);
             }
             else
             {
@@ -101,8 +101,9 @@ public static class DeskBoxes
             }
         }
         // All shared positions tied, so whichever string has less left over sorts first, e.g. "a"
-        // before "a1".
-        return (a.Length - i).CompareTo(b.Length - j);
+        // before "a1"; the zero padding decides only after that.
+        var rest = (a.Length - i).CompareTo(b.Length - j);
+        return rest != 0 ? rest : pad;
     }
 
     /// <summary>
