@@ -184,7 +184,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>删文件夹：里面的项目回到方向的根，项目本身不动。</summary>
-    private void DeleteFolder(ProjectType folder)
+    internal void DeleteFolder(ProjectType folder)
     {
         if (App.Repo.IsReadOnly) return;
         var count = App.Repo.AllProjects.Count(p => p.TypeId == folder.Id);

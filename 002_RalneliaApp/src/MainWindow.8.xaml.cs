@@ -331,7 +331,7 @@ public partial class MainWindow
                 HorizontalAlignment = HorizontalAlignment.Left, ToolTip = root,
                 IsEnabled = exists
             };
-            folder.Click += (_, _) => FileOps.OpenPath(root);
+            folder.Click += (_, _) => FileOps.Open(root);
             open.Children.Add(folder);
             var scan = ScanFor(p.Id, root);
             var bits = new List<string>();

@@ -123,6 +123,10 @@ public static class Theme
         W("TableHeader", s.Bg3, 153);
         W("RowLine", s.Line, 128);
         W("RowHover", s.Bg3, 89);
+        // 代码外的窗口（阶段编辑器）按这几个键取底色、细线和次要字色。
+        W("Surface", s.Bg1);
+        W("Hairline", s.Line);
+        W("DepthMid", s.Text2);
 
         // ——系统强调色；AccentColorSet 那套明暗各 3 级一起补齐，否则 DynamicResource 解析不了图元的强调色配色表
         AW("SystemAccentColor", s.Accent);

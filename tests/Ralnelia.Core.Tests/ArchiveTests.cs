@@ -51,6 +51,22 @@ public class ArchiveTests
     }
 
     [Fact]
+    public void ArchiveSeveral_OneUndoStepForAll_AnEditThatChangesNothingIsNoStep()
+    {
+        using var lib = new TempLibrary();
+        var repo = lib.Repo;
+        var a = NewProject.Create(repo, "work", "甲");
+        var b = NewProject.Create(repo, "schedule", "乙");
+        using (repo.UndoGroup("归档 2 个项目"))
+            foreach (var id in new[] { a, b })
+                repo.Update(id, x => { x.SetStatus("done"); x.ArchivedAt = DateTime.UtcNow; x.AddLog("归档"); });
+        repo.Update(a, x => x.Notes = x.Notes);
+        Assert.Equal("归档 2 个项目", repo.History.UndoLabel);
+        Assert.Equal("归档 2 个项目", repo.Undo());
+        Assert.All(lib.Open().Projects, p => Assert.Equal((false, "notStarted", 0), (p.IsArchived, p.Status, p.Log.Count)));
+    }
+
+    [Fact]
     public void Trash_PurgedOnlyPastThirtyDays_TheDeleteIsReported()
     {
         using var lib = new TempLibrary();

@@ -30,6 +30,8 @@ public class CourseTests
         Assert.Equal([true, true, false], p.Items.Take(3).Select(p.IsDone));
         Assert.All(p.Items, c => Assert.Equal(("王老师", 100d), (c.Person, c.Fee!.Value)));
         Assert.Equal("course", p.Feature(repo.Types.Single(t => t.Id == p.TypeId)));
+        repo.Update(id, x => { x.Items[1].Title = "公开课"; x.Rename("钢琴课"); });
+        Assert.Equal(["钢琴课", "公开课", "钢琴课"], repo.Get(id)!.Items.Take(3).Select(c => c.Title));
 
         // The lesson popup: paid, and the fee column shown, then a one-off lesson added.
         repo.Update(id, x => { x.ToggleColumn("fee"); x.ToggleColumn("paid"); x.SetPaid([x.Items[0].Id], true); });
@@ -110,6 +112,20 @@ public class CourseTests
         p.ApplyCourse(s, nowLocal: D(3, 12, 12));
         Assert.Equal([D(3, 4, 18), D(3, 11, 18), D(3, 13, 9), D(3, 18, 19), D(3, 20, 9), D(3, 27, 9)], Starts(p));
         Assert.Null(At(p, 3, 18).SeriesId);
+    }
+
+    [Fact]
+    public void SplitSlot_FromThisLessonOnEveryWeekAtItsNewTime_EarlierOnesStay()
+    {
+        var p = CourseRules.CreateCourse("课", ProjectType.CourseRootId, Weekly("term"), D(3, 2, 9));
+        var moved = At(p, 3, 18);
+        moved.SetTimedSchedule(D(3, 19, 19), D(3, 19, 20));
+        Assert.True(p.IsCourseLesson(moved));
+        p.SplitSlot(moved.Id, D(3, 2, 9));
+        Assert.Equal([D(3, 4, 18), D(3, 11, 18), D(3, 19, 19), D(3, 26, 19)], Starts(p));
+        var slots = p.CourseSettings()!.Slots;
+        Assert.Equal([(4, null, "2026-03-17"), (5, "2026-03-18", null)], slots.Select(x => (x.Weekday, x.From, x.Until)));
+        Assert.Equal(slots[1].Id, p.Items[2].SeriesId);
     }
 
     [Fact]

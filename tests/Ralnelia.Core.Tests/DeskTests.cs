@@ -128,6 +128,8 @@ public class DeskTests
             new(name, ProjectType.OtherId) { UpdatedAt = DateTime.UtcNow.AddMinutes(updated), IsFocused = focus };
         var (a, b, c, d) = (P("a", 1), P("b", 2), P("c", 3), P("d", 0, focus: true));
         Assert.Equal(["d", "a", "c", "b"], Sidebar.Ordered([a, b, c, d], [Guid.NewGuid(), c.Id, b.Id, c.Id]).Select(p => p.Name));
+        Assert.Equal([c.Id, a.Id, b.Id], Sidebar.Drop([a.Id, b.Id, c.Id], [c.Id], a.Id));
+        Assert.Equal([b.Id, c.Id, a.Id], Sidebar.Drop([a.Id, b.Id, c.Id], [a.Id], d.Id));
 
         a.Deadline = Day.AddDays(-2).ToUniversalTime();
         var cue = TodayTests.Cue(a, "甲");

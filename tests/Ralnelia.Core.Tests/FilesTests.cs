@@ -101,6 +101,25 @@ public class FilesTests
         Assert.Null(new LocalFolders(lib.Directory).Get(id));
     }
 
+    [Fact]
+    public void Scan_RootExportsGoByName_PackagesAreOneProject_OnlyOneSessionTakesTheRest()
+    {
+        using var lib = new TempLibrary();
+        var root = Path.Combine(lib.Directory, "mix");
+        Put(root, "Song.ptx", 1);
+        Put(root, "Song Remix.ptx", 2);
+        Put(root, "Bounces/song remix_v2.wav", 3);
+        Put(root, "Bounces/other.wav", 4);
+        Put(root, "剪辑/draft_meta_info.json", 5);
+        Put(root, "剪辑/素材/a.mp4", 6);
+        Directory.SetLastWriteTime(Path.Combine(root, "剪辑"), T.AddHours(9));
+        var scan = FolderScan.Scan(root);
+        Assert.Equal([("剪辑", "剪映", 0), ("Song Remix", "Pro Tools", 1), ("Song", "Pro Tools", 0)],
+            scan.Sessions.Select(s => (s.Name, s.App, s.Exports.Count)));
+        Assert.Equal(["other.wav"], scan.LooseAudio.Select(e => e.Name));
+        Assert.Empty(FolderScan.Scan(Path.Combine(root, "没有")).Sessions);
+    }
+
     [Theory]
     [InlineData("Mix v2 copy", "Mix")]
     [InlineData("Mix copy 2", "Mix")]

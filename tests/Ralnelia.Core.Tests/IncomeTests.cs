@@ -74,6 +74,20 @@ public class IncomeTests
         Assert.False(p.SettleAll());
     }
 
+    [Fact]
+    public void HasIncomeOrExpense_EachSideOnlyItsOwnFees()
+    {
+        var pays = new Project("学琴", ProjectType.OtherId) { Vocabulary = Presets.Course };
+        Assert.False(IncomeSummary.HasFees([pays]));
+        Fee(pays, "一", 200);
+        Assert.Equal((false, true, true), (IncomeSummary.HasIncome([pays]), IncomeSummary.HasExpense([pays]), IncomeSummary.HasFees([pays])));
+        var earns = new Project("演出", ProjectType.OtherId) { Vocabulary = Presets.Live };
+        Fee(earns, "一", 0);
+        Assert.Equal((true, false), (IncomeSummary.HasIncome([earns]), IncomeSummary.HasExpense([earns])));
+        earns.DeletedAt = DateTime.UtcNow;
+        Assert.False(IncomeSummary.HasFees([earns]));
+    }
+
     [Theory]
     [InlineData(3000, "¥3,000")]
     [InlineData(1234.5, "¥1,234.50")]

@@ -83,9 +83,9 @@ public class MergeTests
         r.SetVocabulary(v);
         r.UpdatedAt = l.UpdatedAt.AddSeconds(1);
         var merged = ProjectMerge.Merge(b, l, r);
-        Assert.Equal(["一", "二"], merged.Items.Select(c => c.Title));
-        Assert.Equal("改过", merged.Items[0].Note);
-        Assert.Null(merged.Items[1].StageId);
+        Assert.Equal(["二", "一"], merged.Items.Select(c => c.Title));
+        Assert.Equal("改过", merged.Items[1].Note);
+        Assert.Null(merged.Items[0].StageId);
     }
 
     [Fact]

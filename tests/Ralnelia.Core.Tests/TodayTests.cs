@@ -186,4 +186,29 @@ public class TodayTests
     [InlineData(120, "2 小时")]
     public void Length_MinutesThenHours(double minutes, string text) =>
         Assert.Equal(text, Today.Length(TimeSpan.FromMinutes(minutes)));
+
+    [Fact]
+    public void DetailStatus_ArchivedDoneAllDoneAdvanceOrLesson()
+    {
+        var now = Day.AddHours(12);
+        var p = Blank("甲");
+        var status = DetailStatus.Of(Row(p), now)!;
+        Assert.Equal(("下一条", "甲 · 未开始 → 进行中", DetailPrimary.Advance), (status.Label, status.Text, status.Primary));
+        p.SetCueStage(p.Items[0].Id, 2);
+        Assert.Equal((DetailPrimary.MarkDone, "所有事项都已完成"), (DetailStatus.Of(Row(p), now)!.Primary, DetailStatus.Of(Row(p), now)!.Text));
+        p.SetStatus("done");
+        Assert.Equal(DetailPrimary.Archive, DetailStatus.Of(Row(p), now)!.Primary);
+        p.ArchivedAt = now.ToUniversalTime();
+        Assert.Equal(DetailPrimary.Restore, DetailStatus.Of(Row(p), now)!.Primary);
+
+        // The next lesson by time; one with no time at all offers to be recorded as held.
+        var course = new Project("课", ProjectType.CourseRootId) { Vocabulary = Presets.Course, Course = [] };
+        Cue(course, "课").SetTimedSchedule(Day.AddHours(14), Day.AddHours(15));
+        Cue(course, "补");
+        var lesson = DetailStatus.Of(Row(course, "course"), now)!;
+        Assert.Equal(("下一节", "今天 14:00 · 第 1 节", DetailPrimary.None), (lesson.Label, lesson.Text, lesson.Primary));
+        course.SetCueStage(course.Items[0].Id, 1);
+        lesson = DetailStatus.Of(Row(course, "course"), now)!;
+        Assert.Equal(("第 2 节", DetailPrimary.MarkDone, "记为已上课"), (lesson.Text, lesson.Primary, lesson.PrimaryTitle));
+    }
 }

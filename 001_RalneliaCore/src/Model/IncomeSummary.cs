@@ -23,10 +23,10 @@ public static class IncomeSummary
         projects.Where(p => !p.IsDeleted && p.Vocabulary.ShownColumns.Contains("fee"));
 
     /// <summary>The income view counts only once a project of the counted kind has any in play
-    /// (`docs/course-mode.md` — 用法与分类): a counted project with counted units has a fee
-    /// column, hence a non-null total.</summary>
+    /// (`docs/course-mode.md` — 用法与分类): a counted project that is paid, with counted units in
+    /// its fee column, hence a non-null total.</summary>
     public static bool HasIncome(IEnumerable<Project> projects) =>
-        Counted(projects).Any(p => p.FeeTotals is not null);
+        Counted(projects).Any(p => p.Vocabulary.IsFeeIncoming && p.FeeTotals is not null);
 
     /// <summary>The expense mirror of <see cref="HasIncome"/>: a counted project that pays,
     /// owing something.</summary>

@@ -24,7 +24,7 @@ public static class ProjectMerge
     [
         "name", "typeID", "status", "deadline", "folderPath", "notes",
         "progressMode", "manualProgress", "completedAt", "archivedAt",
-        "isFocused", "startDate", "checkInSettings", "deletedAt", "colorHex",
+        "isFocused", "startDate", "checkInSettings", "deletedAt", "colorPreset", "colorHex",
         "vocabulary", "hiddenFromCalendar", "plannedCount",
     ];
 
