@@ -59,7 +59,7 @@ public partial class ScheduleWindow : Window
     }
 
     /// 接受 19、19:30、19：30、1930 这几种写法；解析不出就是 null
-    private static TimeSpan? ParseTime(string text)
+    internal static TimeSpan? ParseTime(string text)
     {
         string t = text.Trim().Replace('：', ':');
         // Exact formats cover "19:30" and "1930"; the one-day check rejects values such as "2500"
