@@ -138,10 +138,10 @@ public class TodayTests
     public void BackAction_TakesTheLatestAdvancedToday_ElseTheCurrentItem()
     {
         var p = Blank("甲", "乙", "丙");
-        var now = DateTime.Now;
-        p.SetCueStage(p.Items[1].Id, 1, DateTime.UtcNow.AddMinutes(-1));
-        p.SetCueStage(p.Items[0].Id, 1, DateTime.UtcNow.AddMinutes(-2));
-        p.SetCueStage(p.Items[2].Id, 1, DateTime.UtcNow.AddDays(-2));
+        var now = Day.AddHours(12);
+        p.SetCueStage(p.Items[1].Id, 1, Day.AddHours(11).ToUniversalTime());
+        p.SetCueStage(p.Items[0].Id, 1, Day.AddHours(10).ToUniversalTime());
+        p.SetCueStage(p.Items[2].Id, 1, Day.AddDays(-2).ToUniversalTime());
         Assert.Equal("乙", Today.BackAction(p, now).Cue!.Title);
         p.Items[0].StageDates.Clear();
         p.Items[1].StageDates.Clear();
