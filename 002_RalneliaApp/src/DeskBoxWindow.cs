@@ -528,7 +528,7 @@ internal sealed class DeskBoxWindow : Window
         }
 
         Add("桌面", Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory));
-        Add("", DownloadsFolder);
+        Add("下载", DownloadsFolder);
         Add("文档", Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments));
         menu.Items.Add(new Separator());
         var choose = new MenuItem { Header = "选择文件夹…" };
@@ -729,6 +729,7 @@ internal sealed class DeskBoxWindow : Window
         if (entries.Count == 0)
         {
             _emptyHint.Text = "这个文件夹是空的";
+            if (_body.Content == _grid) _body.Content = null;
             _emptyLayer.Children.Clear();
             _emptyLayer.Children.Add(_emptyHint);
             _emptyLayer.Children.Add(_grid);

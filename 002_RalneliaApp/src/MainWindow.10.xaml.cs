@@ -203,10 +203,8 @@ public partial class MainWindow : Window
         CueFooter.Children.Add(Docked(CourseButton, Dock.Right));
         CueFooter.Children.Add(Docked(AddCueButton, Dock.Right));
         CueCard.Child = new DockPanel { Children = { Docked(CueFooter, Dock.Bottom), CueGrid } };
-        CheckInSection.Children.Add(ItemsSummary);
-        CheckInSection.Children.Add(ItemsTitle);
-        CheckInSection.Children.Add(ReadOnlyHint);
-        CheckInSection.Children.Add(CueCard);
+        // The items have their own stack: BuildCheckInSection clears and hides CheckInSection.
+        var items = new StackPanel { Children = { ItemsSummary, ItemsTitle, ReadOnlyHint, CueCard } };
 
         NotesView.Content = NotesText;
         // The Done button is kept only as a local and never stored in a field, so its click
@@ -226,7 +224,7 @@ public partial class MainWindow : Window
         {
             Children =
             {
-                LabelCard, StatusFooter, CheckInSection, FilesHost, AddNotesButton,
+                LabelCard, StatusFooter, CheckInSection, items, FilesHost, AddNotesButton,
                 NotesView, NotesEditor, LogExpander, DeletedActions,
             },
         };

@@ -171,8 +171,8 @@ public partial class MainWindow
         var types = App.Repo.Types;
         var all = App.Repo.AllProjects;
 
-        // 选中项没了（被归档/删了）就从选区里摘掉
-        var gone = _selection.Where(id => all.FirstOrDefault(p => p.Id == id) is not { IsDeleted: false } p || p.IsArchived).ToList();
+        // 选中项没了（被删了，或在「已归档」以外被归档了）就从选区里摘掉
+        var gone = _selection.Where(id => all.FirstOrDefault(p => p.Id == id) is not { IsDeleted: false } p || p.IsArchived && _nav.Kind != "archived").ToList();
         if (gone.Count > 0) _selection.ExceptWith(gone);
 
         // 当前类型若已不存在，退回「全部」

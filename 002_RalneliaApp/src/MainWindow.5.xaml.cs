@@ -205,7 +205,7 @@ public partial class MainWindow
         ReadOnlyHint.Visibility = course is null ? Visibility.Collapsed : Visibility.Visible;
         ReadOnlyHint.Text = course is null ? "" : CourseSummary(p, course);
         AddCueButton.Content = PlusLabel("添加" + p.Vocabulary.ItemName);
-        AddCueButton.Visibility = course is null && editable ? Visibility.Visible : Visibility.Collapsed;
+        AddCueButton.Visibility = editable ? Visibility.Visible : Visibility.Collapsed;   // 课程里是「加一节课」
         CourseButton.Visibility = course is not null && editable ? Visibility.Visible : Visibility.Collapsed;
         CourseButton.Margin = new Thickness(0);   // 已加入跟在「×N」后面，整组靠右（钥匙 142/145）
         var cols = new CueColumns(p, vocab);
@@ -234,13 +234,13 @@ public partial class MainWindow
             || totals is not null ? Visibility.Visible : Visibility.Collapsed;
         // 列布局没变就不重建列
         var canReorder = CanReorder(p);
-        // The key folds in column keys, stage ids and names, the person/fee/paid labels, column
+        // The key folds in column keys, stage ids and names, the date/person/fee/paid labels, column
         // names, custom column names and kinds, and whether dragging is allowed. A change to any
         // of them rebuilds the columns. Anything else BuildColumns reads must be added here, or
         // the grid keeps stale headers.
         var columnLayout = string.Join("|", cols.Keys) + "|"
             + string.Join("|", p.Vocabulary.Stages.Select(s => s.Id.ToString() + s.Name))
-            + p.Vocabulary.PersonLabel + p.Vocabulary.FeeLabel + p.Vocabulary.PaidLabel
+            + p.Vocabulary.DateLabel + p.Vocabulary.PersonLabel + p.Vocabulary.FeeLabel + p.Vocabulary.PaidLabel
             + string.Join("|", p.ColumnNames)
             + string.Join("|", p.CustomColumns.Select(c => c.Name + c.Kind))
             + (canReorder ? "|drag" : "");

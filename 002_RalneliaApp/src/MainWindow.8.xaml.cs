@@ -361,7 +361,7 @@ public partial class MainWindow
                         Path.GetFullPath(root).TrimEnd('\\')))
                 {
                     _tree = new FolderTree(this, p.Id, root, editable) { Margin = new Thickness(0, 6, 0, 0) };
-                    _tree.FilesChanged += () => Edit(_ => { }, label: "文件");
+                    _tree.FilesChanged += () => QueueScan(p.Id, root);   // 文件动了就重扫：工程和「最近工程」才跟得上
                 }
                 (_tree.Parent as Panel)?.Children.Remove(_tree);
                 _tree.Update(scan, ViewPrefs.FolderOnlySessions, editable);

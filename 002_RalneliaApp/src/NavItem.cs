@@ -25,5 +25,5 @@ public record NavItem(string Kind, string? Feature, Guid? TypeId, string Label)
     public bool Same(NavItem other) => Kind == other.Kind && Feature == other.Feature && TypeId == other.TypeId;
 }
 
-/// <summary>窗口刚打开时的导航：全部项目。</summary>
-public sealed record Everything() : NavItem("feature", "work", null, ProjectType.FeatureTitle("work"));
+/// <summary>窗口刚打开时的导航：今天（今天被隐藏时 InitShell 换成第一个可见模块）。</summary>
+public sealed record Everything() : NavItem("today", null, null, "今天");

@@ -57,7 +57,7 @@ internal static class ShelfTile
         if (details)
         {
             var act = Today.PrimaryAction(t, now);
-            string next = act.Kind == TodayActionKind.Advance
+            string next = act.Kind != TodayActionKind.Advance
                 ? (p.Items.Count == 0 ? "下一步：" + p.Vocabulary.FirstStep : p.Vocabulary.AllDoneText)
                 : "下一条：" + Today.ActionText(t, act, now);
             card.Children.Add(new TextBlock { Text = next, FontSize = 12, Foreground = Theme.Text2, TextTrimming = TextTrimming.CharacterEllipsis, Margin = new Thickness(6, 4, 4, 0) });
