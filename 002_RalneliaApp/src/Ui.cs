@@ -27,6 +27,29 @@ internal static class Ui
         return new SolidColorBrush(Color.FromArgb(alpha, c.R, c.G, c.B));
     }
 
+    /// <summary>
+    /// 逐项即存的窗口：可滚动的内容，底下一个「完成」。关窗前把焦点交出去，
+    /// 还在编辑的那一格（失焦才存）也会存下。
+    /// </summary>
+    public static void DoneFrame(Window window, UIElement body)
+    {
+        var foot = new StackPanel
+        {
+            Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right,
+            Margin = new Thickness(22, 8, 22, 16),
+        };
+        DockPanel.SetDock(foot, Dock.Bottom);
+        var close = new Button { Content = "完成", MinWidth = 80, IsCancel = true };
+        close.Click += (_, _) => window.Close();
+        foot.Children.Add(close);
+        var root = new DockPanel();
+        root.Children.Add(foot);
+        root.Children.Add(new ScrollViewer { Content = body, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
+        window.Content = root;
+        window.Closing += (_, _) =>
+            (System.Windows.Input.Keyboard.FocusedElement as UIElement)?.RaiseEvent(new RoutedEventArgs(UIElement.LostFocusEvent));
+    }
+
     /// <summary>The page's own heading, with an optional smaller trailing text.</summary>
     public static TextBlock PageTitle(string title, string? trailing = null)
     {

@@ -23,8 +23,8 @@ public static class IncomeSummary
         projects.Where(p => !p.IsDeleted && p.Vocabulary.ShownColumns.Contains("fee"));
 
     /// <summary>The income view counts only once a project of the counted kind has any in play
-    /// (`docs/course-mode.md` — 用法与分类): a counted project that is paid, with counted units in
-    /// its fee column, hence a non-null total.</summary>
+    /// (`docs/course-mode.md` — 用法与分类): a counted project whose fees come in, with counted
+    /// units in its fee column, hence a non-null total.</summary>
     public static bool HasIncome(IEnumerable<Project> projects) =>
         Counted(projects).Any(p => p.Vocabulary.IsFeeIncoming && p.FeeTotals is not null);
 
