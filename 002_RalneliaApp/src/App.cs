@@ -50,7 +50,7 @@ public partial class App : System.Windows.Application
         };
         // Attaches after Sync exists, because the account and the engine reference each other.
         Account.Attach(Sync);
-        Updates = new UpdateChecker(AppFlavor.Version, Repo.Directory);
+        Updates = new UpdateChecker(AppFlavor.Version, Repo.Directory, AppFlavor.UpdateFeed);
         // Sync reads the updater's block flag on each check, so blocking takes effect without a
         // restart.
         Sync.IsSyncBlocked = () => Updates.SyncBlocked;

@@ -5,7 +5,7 @@ using Ralnelia.Core.Sync;
 namespace Ralnelia.App;
 
 /// <summary>
-/// Build-wide settings, with environment overrides for the server and data folder.
+/// Build-wide settings, with environment overrides for the server, update feed and data folder.
 /// </summary>
 public static class AppFlavor
 {
@@ -22,6 +22,12 @@ public static class AppFlavor
         => Uri.TryCreate(Environment.GetEnvironmentVariable("RALNELIA_SERVER"), UriKind.Absolute, out var server)
             ? server
             : DefaultServer;
+
+    /// RALNELIA_UPDATE_FEED, when set to an absolute URI, overrides the update feed; null keeps the default.
+    public static Uri? UpdateFeed
+        => Uri.TryCreate(Environment.GetEnvironmentVariable("RALNELIA_UPDATE_FEED"), UriKind.Absolute, out var feed)
+            ? feed
+            : null;
 
     /// RALNELIA_DATA_DIR, when set, overrides the data folder under the
     /// roaming application data directory.

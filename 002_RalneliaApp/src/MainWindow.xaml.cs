@@ -179,6 +179,11 @@ public partial class MainWindow : Window
         {
             case DetailPrimary.Restore: Unarchive([p.Id]); break;
             case DetailPrimary.Archive: ArchiveProjects([p.Id]); break;
+            case DetailPrimary.MarkDone when p.Course != null && status.CueId is { } lessonId:
+                // A course's button records the lesson itself, as the course page's popup does.
+                Edit(x => x.SetCueStage(lessonId, x.Vocabulary.LastIndex), true, status.PrimaryHelp);
+                ReloadList();
+                break;
             case DetailPrimary.MarkDone: MarkDone([p.Id]); break;
             case DetailPrimary.Advance:
                 // Advance needs a cue from the status; without one the button does nothing.

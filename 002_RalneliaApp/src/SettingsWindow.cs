@@ -240,7 +240,8 @@ public sealed class SettingsWindow : Window
         bind.Click += async (_, _) => await Run(form, note, async () =>
         {
             await App.Account.BindAsync(ChannelOf(target.Text), target.Text, code.Text);
-            return "已绑定";
+            ShowTab("account");
+            return null;
         });
         form.Children.Add(bind);
         form.Children.Add(note);

@@ -17,17 +17,17 @@ internal static class UpdatePrompt
 
     public static void Start()
     {
-        _ = CheckIfDueAsync();
+        // 启动时总查一次（自动检查开着的话）：SyncBlocked 只在内存里，重启后要重新知道这个版本能不能同步
+        if (App.Updates.AutoCheck) _ = CheckAsync();
         // 只起一个计时器；关掉自动检查以后 DueForCheck 一直是 false，计时器空转也不请求网络
         if (_timer is not null) return;
         _timer = new DispatcherTimer { Interval = TimeSpan.FromHours(1) };
-        _timer.Tick += (_, _) => _ = CheckIfDueAsync();
+        _timer.Tick += (_, _) => { if (App.Updates.DueForCheck(DateTime.UtcNow)) _ = CheckAsync(); };
         _timer.Start();
     }
 
-    private static async Task CheckIfDueAsync()
+    private static async Task CheckAsync()
     {
-        if (!App.Updates.DueForCheck(DateTime.UtcNow)) return;
         // 跳过的版本 CheckAsync 自己会算进去，返回 true 才需要问
         if (await App.Updates.CheckAsync(false)) Show(null);
     }
