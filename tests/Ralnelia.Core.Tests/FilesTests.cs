@@ -65,6 +65,7 @@ public class FilesTests
         Put(root, "交付/final.wav");
         Put(root, "stray.mp3");
         Put(root, ".trash/old.als", 10);
+        Put(root, "Song A/notes.txt", 8);
 
         var folders = new LocalFolders(lib.Directory);
         folders.Set(id, root);
@@ -75,6 +76,8 @@ public class FilesTests
         Assert.Equal(["final.wav"], scan.Deliveries.Select(e => e.Name));
         Assert.Equal(["stray.mp3"], scan.LooseAudio.Select(e => e.Name));
         Assert.Equal(T.AddHours(6), scan.LastChange);
+        // A drive root is scanned as itself, not as a bare drive name.
+        Assert.Equal(Path.GetPathRoot(root), new FolderScan(Path.GetPathRoot(root)!).Root);
 
         // Marks: the finished film leaves the openable list, and survives a restart.
         var marks = new FolderMarks(lib.Directory);

@@ -137,6 +137,7 @@ public class ItemTests
     [InlineData("2024年3月7日", "2024-03-07")]
     [InlineData("24/2/29", "2024-02-29")]
     [InlineData("2023-2-29", null)]
+    [InlineData("12345-1-1", null)]
     [InlineData("3", null)]
     public void ParseDay_AnySeparatorTwoDigitYears(string text, string? key) => Assert.Equal(key, Cue.ParseDay(text));
 

@@ -152,8 +152,8 @@ public sealed class AccountService
 
     public async Task BindAsync(CodeChannel channel, string target, string code)
     {
-        // The session is captured before the await. The refreshed fields are merged onto that
-        // copy.
+        // The refreshed fields are merged onto the session as it stands after the await; a logout
+        // or another account's sign-in meanwhile is left as it is.
         var current = Session ?? throw new InvalidOperationException("没有登录");
         var result = await Api.RequestAsync("POST", "api/ralnelia/bind",
             body: new JsonObject
@@ -161,6 +161,8 @@ public sealed class AccountService
                 ["channel"] = ChannelName(channel),
                 ["target"] = target.Trim(), ["code"] = code.Trim()
             }).ConfigureAwait(false);
+        if (Session is not { } latest || latest.UserId != current.UserId) return;
+        current = latest;
         // The server may or may not issue a new token or record, so each one is applied only if
         // present.
         if (JsonUtil.GetString(result, "token") is { } token) current = current with { Token = token };

@@ -24,7 +24,12 @@ public sealed class FolderScan
         Root = Normalize(root);
     }
 
-    private static string Normalize(string path) => Path.GetFullPath(path).TrimEnd('\\', '/');
+    private static string Normalize(string path)
+    {
+        // A drive root keeps its separator: a bare "C:" would mean the current folder on that drive.
+        var full = Path.GetFullPath(path);
+        return full == Path.GetPathRoot(full) ? full : full.TrimEnd('\\', '/');
+    }
 
     private static bool SamePath(string a, string b) =>
         string.Equals(Normalize(a), Normalize(b), StringComparison.OrdinalIgnoreCase);
@@ -36,7 +41,7 @@ public sealed class FolderScan
         var full = Normalize(path);
         // The prefix ends with a separator so a sibling such as "C:\Music2" is not read as lying
         // inside "C:\Music"; a path outside the root falls back to its file name.
-        var prefix = Normalize(root) + "\\";
+        var prefix = Normalize(root).TrimEnd('\\') + "\\";
         return full.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)
             ? full[prefix.Length..].Replace('\\', '/')
             : Path.GetFileName(full);
@@ -308,7 +313,8 @@ public sealed class FolderScan
                 // checked at the top of each loop so every level unwinds without adding more.
                 if (seen > 5000) { stop = true; return; }
 
-                if (result.LastChange is null || modified > result.LastChange)
+                if ((Apps.ContainsKey(ext) || recognized || MediaExtensions.Contains(ext))
+                    && (result.LastChange is null || modified > result.LastChange))
                     result.LastChange = modified;
 
                 if (Apps.ContainsKey(ext) || recognized) projectFiles.Add(new Entry(path, modified));

@@ -14,8 +14,9 @@ public sealed record ProjectLink(Guid Id, string Url, string Title)
         // links.
         if (value.Length == 0 || value.Any(char.IsWhiteSpace)) return null;
         // Bare input like "example.com" gets https added before parsing; any text with a scheme is
-        // left as is.
-        if (!value.Contains("://", StringComparison.Ordinal)) value = "https://" + value;
+        // left as is. A "://" after the first '/', '?' or '#' belongs to the path or query.
+        var scheme = value.IndexOf("://", StringComparison.Ordinal);
+        if (scheme < 0 || value.IndexOfAny(['/', '?', '#']) < scheme) value = "https://" + value;
         if (!Uri.TryCreate(value, UriKind.Absolute, out var uri)) return null;
 
         // The returned string is the prefixed input, not uri's normalized form. A host needs a dot

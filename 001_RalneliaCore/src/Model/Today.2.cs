@@ -297,7 +297,7 @@ public static class Today
             && Timed(cue) is { } timed && timed.Start.Date == now.Date)
         {
             if (timed.Start <= now)
-                return (TodayGroup.Now, "进行中 · 到 " + Clock(timed.End));
+                return (TodayGroup.Now, now < timed.End ? "进行中 · 到 " + Clock(timed.End) : "已结束");
             // An item that starts within the hour counts as Now; further off today is Later. It
             // shows at least 1 minute, so it never reads 0.
             if ((timed.Start - now).TotalSeconds <= 3600)

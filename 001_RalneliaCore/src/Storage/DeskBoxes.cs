@@ -113,7 +113,7 @@ public static class DeskBoxes
     /// </summary>
     public static string ProjectTitle(string projectName, string projectSub) =>
         string.Join(" › ", new[] { projectName }
-            .Concat(projectSub.Split('\\', '/', StringSplitOptions.RemoveEmptyEntries)));
+            .Concat(projectSub.Split(['\\', '/'], StringSplitOptions.RemoveEmptyEntries)));
 
     /// <summary>
     /// Where on disk a project shows. The sub-folder is part of it.
@@ -161,7 +161,7 @@ public static class DeskBoxes
         if (box.Folder is null) return "选一个文件夹";
         // A displayName that returns null falls back to the folder's own last name.
         var name = displayName?.Invoke(box.Folder) ?? FolderName(box.Folder);
-        var parts = box.Sub.Split('\\', '/', StringSplitOptions.RemoveEmptyEntries);
+        var parts = box.Sub.Split(['\\', '/'], StringSplitOptions.RemoveEmptyEntries);
         return string.Join(" › ", new[] { name }.Concat(parts));
     }
 
@@ -197,7 +197,7 @@ public static class DeskBoxes
     public static string? Up(string sub)
     {
         if (sub.Length == 0) return null;
-        var parts = sub.Split('\\', '/', StringSplitOptions.RemoveEmptyEntries);
+        var parts = sub.Split(['\\', '/'], StringSplitOptions.RemoveEmptyEntries);
         // One part gives an empty string, the box's own folder, not null; only an already empty
         // sub gives null.
         return string.Join("\\", parts.Take(parts.Length - 1));

@@ -113,7 +113,7 @@ public sealed class LibraryStore
             if (File.Exists(path)) return;
             File.Copy(FilePath, path);
         }
-        catch (IOException) { }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
     }
 
     public static void WriteAtomic(string path, string content)

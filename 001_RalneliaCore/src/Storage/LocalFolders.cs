@@ -76,7 +76,11 @@ public sealed class LocalFolders
                     if (JsonUtil.ParseGuid(k) is { } id && JsonUtil.GetString(o, k) is { Length: > 0 } p)
                         map[id] = p;
         }
-        catch (Exception) { }
+        catch (Exception)
+        {
+            // Kept aside, since the next save replaces the file with the bindings that could be read.
+            try { File.Copy(_path, _path + ".unreadable", true); } catch (Exception) { }
+        }
         return map;
     }
 

@@ -176,17 +176,19 @@ public sealed class ProjectRepository
     }
 
     /// <summary>撤销一步，返回步骤说明；没有可撤销的返回 null。</summary>
-    public string? Undo() => Apply(History.PopUndo(), before: true);
+    public string? Undo() => Apply(History.PopUndo, before: true);
 
     /// <summary>恢复一步撤销，返回步骤说明；没有可恢复的返回 null。</summary>
-    public string? Redo() => Apply(History.PopRedo(), before: false);
+    public string? Redo() => Apply(History.PopRedo, before: false);
 
-    private string? Apply(UndoHistory.Step? step, bool before)
+    private string? Apply(Func<UndoHistory.Step?> pop, bool before)
     {
-        if (step == null) return null;
+        UndoHistory.Step? step;
         var changed = false;
         lock (SyncRoot)
         {
+            // Popped under the lock that edits record their steps and a reset clears history under.
+            if ((step = pop()) == null) return null;
             var now = DateTime.UtcNow;
             // 一条步骤里的多个项目也要倒着放回去：它们可能先后编辑过同一块地方
             foreach (var change in before ? step.Changes.AsEnumerable().Reverse() : step.Changes)

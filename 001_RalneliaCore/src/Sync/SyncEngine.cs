@@ -278,13 +278,10 @@ public sealed class SyncEngine : IDisposable
             return;
         }
 
-        // Only one sync runs at a time; a caller that finds one running sets _runAgain and returns
-        // without waiting.
-        if (Interlocked.CompareExchange(ref _running, 1, 0) != 0)
-        {
-            _runAgain = true;
-            return;
-        }
+        // Only one sync runs at a time; _runAgain is set before the test, so a caller that finds one
+        // running returns without waiting and its request is seen by the loop or the check below.
+        _runAgain = true;
+        if (Interlocked.CompareExchange(ref _running, 1, 0) != 0) return;
         try
         {
             do
@@ -301,6 +298,8 @@ public sealed class SyncEngine : IDisposable
         {
             Interlocked.Exchange(ref _running, 0);
         }
+        // A request that came after the last loop test, before the release, runs now.
+        if (_runAgain && _session() is not null) await SyncAsync(cancel).ConfigureAwait(false);
     }
 
     private async Task RunOnceAsync(SyncSession session, CancellationToken cancel)

@@ -168,9 +168,9 @@ public sealed class UpdateChecker
     {
         var o = Settings();
         if (value is null) o.Remove(key); else o[key] = value;
-        // Only IOException is swallowed; other write failures propagate to the caller.
+        // A file that can't be written (IO error or access denied) is skipped; other failures propagate.
         try { LibraryStore.WriteAtomic(_settingsPath, JsonUtil.Serialize(o)); }
-        catch (IOException) { /* 存不下就下次再查，不影响主流程 */ }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { /* 存不下就下次再查，不影响主流程 */ }
     }
 
     private void SaveSetting(string key, string? value) => SaveSetting(key, value is null ? null : JsonValue.Create(value));
