@@ -166,8 +166,8 @@ namespace Ralnelia.App
                         var picked = PickFolder("归档到这个文件夹", _chosen);
                         if (picked == null) return;
                         _chosen = picked;
-                        // The new pick is put at the front of the recent list. Entries are not
-                        // removed when repeated, so choosing the same folder twice lists it twice.
+                        // The new pick is put at the front of the recent list; the setter drops its
+                        // older repeat and keeps five.
                         ViewPrefs.ArchiveRecent = [picked, .. ViewPrefs.ArchiveRecent];
                         Refresh();
                     };

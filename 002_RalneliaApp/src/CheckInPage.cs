@@ -437,7 +437,7 @@ public sealed class CheckInPage : UserControl, IPage
                 // The editor is modal, so the refresh only runs after it closes and picks up any
                 // change.
                 new CheckInEditorWindow(focus.Id, key) { Owner = Window.GetWindow(this) }.ShowDialog();
-                Refresh();
+                RefreshAll();
             }
             else ShowDay(button, day, checkedProjects, types);
         };

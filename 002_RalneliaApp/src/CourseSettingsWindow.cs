@@ -252,7 +252,8 @@ public sealed class CourseSettingsWindow : Window
             AutomationProperties.SetName(to, "停课结束");
             to.SelectedDateChanged += (_, _) =>
             {
-                if (to.SelectedDate is { } d) { b.End = CourseSettings.LocalDayToUtc(d); UpdatePreview(); }
+                // An end picked before the break's start is snapped to the start day, as the term end is.
+                if (to.SelectedDate is { } d) { b.End = CourseSettings.LocalDayToUtc(d); if (b.End < b.Start) b.End = b.Start; UpdatePreview(); }
             };
             row.Children.Add(to);
             var remove = new Button { Content = Ui.Glyph("\uE711", 10), Padding = new Thickness(8, 6, 8, 6), ToolTip = "删掉" };

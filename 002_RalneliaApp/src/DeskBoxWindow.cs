@@ -107,7 +107,7 @@ internal sealed class DeskBoxWindow : Window
 
         Width = box.Width;
         Height = box.Collapsed ? TitleHeight : box.Height;
-        if (box.Collapsed) ResizeMode = ResizeMode.NoResize;
+        if (box.Collapsed || box.Locked) ResizeMode = ResizeMode.NoResize;
         Left = box.Left;
         Top = box.Top;
 
@@ -148,13 +148,20 @@ internal sealed class DeskBoxWindow : Window
         AddHandler(DropEvent, new DragEventHandler((_, e) => _dropImage.Dropped(e)), true);
 
         SourceInitialized += (_, _) => Attach();
-        Theme.Changed += () => Dispatcher.BeginInvoke(Restyle);
-        App.Repo.Changed += _ => Dispatcher.BeginInvoke(() => { if (Box.ProjectId is not null) { RebuildTitle(); Reload(); } });
-        App.Marks.Changed += id => Dispatcher.BeginInvoke(() => { if (id == Box.ProjectId) _tree?.Update(_scan, false, !App.Repo.IsReadOnly); });
+        Action restyle = () => Dispatcher.BeginInvoke(Restyle);
+        Action<bool> repoChanged = _ => Dispatcher.BeginInvoke(() => { if (Box.ProjectId is not null) { RebuildTitle(); Reload(); } });
+        Action<Guid> marksChanged = id => Dispatcher.BeginInvoke(() => { if (id == Box.ProjectId) _tree?.Update(_scan, false, !App.Repo.IsReadOnly); });
+        Theme.Changed += restyle;
+        App.Repo.Changed += repoChanged;
+        App.Marks.Changed += marksChanged;
         Closed += (_, _) =>
         {
             _watcher?.Dispose();
             _publicWatcher?.Dispose();
+            // The app-wide events would otherwise keep the closed window alive and reloading.
+            Theme.Changed -= restyle;
+            App.Repo.Changed -= repoChanged;
+            App.Marks.Changed -= marksChanged;
         };
         Loaded += (_, _) => { Restyle(); Reload(); };
 
@@ -412,7 +419,7 @@ internal sealed class DeskBoxWindow : Window
                 : "这个项目的文件夹找不到了，可能被移走或改名了");
         }
 
-        if (_tree is null || !string.Equals(_tree.Root, Path.GetFullPath(root).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
+        if (_tree is null || !string.Equals(_tree.Root.TrimEnd('\\'), Path.GetFullPath(root).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
         {
             _tree = new FolderTree(null, Box.ProjectId!.Value, root, !App.Repo.IsReadOnly) { Margin = new Thickness(8, 2, 8, 8) };
             _tree.FilesChanged += () => Rescan(root);
@@ -444,7 +451,7 @@ internal sealed class DeskBoxWindow : Window
         {
             _scanning = false;
             if (task.IsCompletedSuccessfully && _tree is not null
-                && string.Equals(_tree.Root, Path.GetFullPath(root).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
+                && string.Equals(_tree.Root.TrimEnd('\\'), Path.GetFullPath(root).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
             {
                 _scan = task.Result;
                 _tree.Update(_scan, false, !App.Repo.IsReadOnly);
@@ -452,7 +459,8 @@ internal sealed class DeskBoxWindow : Window
             if (_scanAgain)
             {
                 _scanAgain = false;
-                Rescan(root);
+                // The folder shown now, which a switch during the scan may have changed.
+                Rescan(_tree?.Root ?? root);
             }
         }, TaskScheduler.FromCurrentSynchronizationContext());
     }

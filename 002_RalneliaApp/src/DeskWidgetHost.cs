@@ -144,6 +144,7 @@ internal static class DeskWidgetHost
         // Hiding before Dispose takes the icon out of the notification area at once instead of
         // leaving a stale one there.
         _tray.Visible = false;
+        _tray.ContextMenuStrip?.Dispose();
         _tray.Dispose();
         _tray = null;
     }

@@ -421,7 +421,9 @@ internal sealed class FileGrid : ListBox
             // The snapshot expires after two seconds, so a later unrelated refresh that adds one
             // file does not start a rename.
             var t = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
-            t.Tick += (_, _) => { t.Stop(); _beforeNew = null; };
+            var snapshot = _beforeNew;
+            // Only this menu's snapshot expires; a newer menu's stays for its own two seconds.
+            t.Tick += (_, _) => { t.Stop(); if (ReferenceEquals(_beforeNew, snapshot)) _beforeNew = null; };
             t.Start();
         }
         e.Handled = true;

@@ -53,8 +53,9 @@ internal sealed class FolderTree : UserControl
 		ProjectId = projectId;
 		// Trailing backslashes are trimmed so that Root matches the keys in _children and the
 		// results of Path.GetDirectoryName. Watcher parents and Walk(Root) look up those same
-		// keys.
-		Root = Path.GetFullPath(root).TrimEnd('\\');
+		// keys. A drive root keeps its backslash, as Path.GetDirectoryName gives it.
+		var full = Path.GetFullPath(root);
+		Root = full == Path.GetPathRoot(full) ? full : full.TrimEnd('\\');
 		_editable = editable;
 		Focusable = true;
 		FocusVisualStyle = null;     // 连选它本身的虚线框
@@ -619,8 +620,15 @@ internal sealed class FolderTree : UserControl
 		{
 			string parent = Path.GetDirectoryName(newPath)!;
 			Load(parent);
-			// An expanded folder that was renamed stays expanded under its new path.
-			if (_expanded.Remove(path)) { _expanded.Add(newPath); Load(newPath); }
+			// An expanded folder that was renamed stays expanded under its new path, with the expanded
+			// folders inside it, on screen and in the stored marks.
+			foreach (var old in _expanded.Where(p => FileOps.IsInside(p, path)).ToList())
+			{
+				var moved = newPath + old[path.Length..];
+				_expanded.Remove(old); _expanded.Add(moved); Load(moved);
+				App.Marks.SetExpanded(ProjectId, Relative(old), false);
+				App.Marks.SetExpanded(ProjectId, Relative(moved), true);
+			}
 			Select([newPath], newPath);
 		}
 		else
@@ -797,6 +805,8 @@ internal sealed class FolderTree : UserControl
 	protected override void OnDrop(DragEventArgs e)
 	{
 		base.OnDrop(e);
+		// No DragLeave follows a drop, so the drag ends here too.
+		_dragInside = false;
 		HighlightDrop(null);
 		_spring.Stop();
 		var paths = Dropped(e);
@@ -820,8 +830,8 @@ internal sealed class FolderTree : UserControl
 	void HighlightDrop(Border? row)
 	{
 		// DragOver fires repeatedly over the same row. Returning early avoids repainting unchanged
-		// backgrounds.
-		if (ReferenceEquals(_dropRow, row)) return;
+		// backgrounds; the empty area (no row) goes on, so the host's tint follows _dragInside.
+		if (row != null && ReferenceEquals(_dropRow, row)) return;
 		// The previous drop row goes back to its selection colour, not always to transparent.
 		if (_dropRow is { Tag: Node prev }) _dropRow.Background = _selected.Contains(prev.Path) ? Ui.Tint(Theme.Current.Accent, 217) : Brushes.Transparent;
 		_dropRow = row;

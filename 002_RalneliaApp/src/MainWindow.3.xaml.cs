@@ -508,11 +508,11 @@ public partial class MainWindow
                         Directory.Delete(temp, recursive: true);
                     Microsoft.VisualBasic.FileIO.FileSystem.CopyDirectory(old, temp);
                     Directory.Move(temp, dest);
-                    // The original is removed only after the copy has been renamed into place. If
-                    // the copy or rename throws, the source is untouched and the failure message
-                    // can truthfully say the original did not move.
-                    Directory.Delete(old, recursive: true);
+                    // The original is removed only after the copy has been renamed into place, and
+                    // from then on the project points at the copy. If the copy or rename throws,
+                    // the source is untouched; if the delete throws, the message says what is left.
                     done.Add((id, dest));
+                    Directory.Delete(old, recursive: true);
                 }
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
                 {
@@ -523,11 +523,11 @@ public partial class MainWindow
                     }
                     catch (IOException) { }
                     catch (UnauthorizedAccessException) { }
-                    failed.Add(Path.GetFileName(old) + "：" + ex.Message);
+                    failed.Add(Path.GetFileName(old) + (done.Any(d => d.Id == id) ? "：已移到新位置，原文件夹没删干净：" : "：原文件夹没动：") + ex.Message);
                 }
             }
             // Folder paths and the UI are updated back on the dispatcher, and only for folders
-            // that finished. Failed entries keep pointing at their old location.
+            // whose copy is in place. The others keep pointing at their old location.
             Dispatcher.BeginInvoke(() =>
             {
                 foreach (var (id, dest) in done)
@@ -536,7 +536,7 @@ public partial class MainWindow
                 if (failed.Count == 0)
                     ShowToast($"{done.Count} 个文件夹{doneMessage}");
                 else
-                    MessageBox.Show(this, $"有 {failed.Count} 个文件夹没移成，原文件夹没动\n\n" + string.Join("\n", failed),
+                    MessageBox.Show(this, $"有 {failed.Count} 个文件夹没移完\n\n" + string.Join("\n", failed),
                         "移动文件夹", MessageBoxButton.OK, MessageBoxImage.Warning);
             });
         });

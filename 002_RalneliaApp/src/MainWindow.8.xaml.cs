@@ -357,7 +357,7 @@ public partial class MainWindow
             {
                 // 只有换了项目或路径才建，别每次刷新都重扫整个文件夹
                 if (_tree == null || _tree.ProjectId != p.Id
-                    || !StringComparer.OrdinalIgnoreCase.Equals(_tree.Root,
+                    || !StringComparer.OrdinalIgnoreCase.Equals(_tree.Root.TrimEnd('\\'),
                         Path.GetFullPath(root).TrimEnd('\\')))
                 {
                     _tree = new FolderTree(this, p.Id, root, editable) { Margin = new Thickness(0, 6, 0, 0) };

@@ -57,9 +57,10 @@ public partial class MainWindow : Window
                     App.Marks.Prune(id, root);
                 }
                 // This comes after _scanning.Remove; otherwise the Add in the requeued call would
-                // fail and only set the rerun flag again, and no scan would ever start.
-                if (_scanAgain.Remove(id))
-                    QueueScan(id, root);
+                // fail and only set the rerun flag again, and no scan would ever start. The rerun
+                // scans the folder linked now, which a switch may have changed.
+                if (_scanAgain.Remove(id) && App.Folders.Get(id) is { } linked)
+                    QueueScan(id, linked);
                 // Rows are rebuilt only if the user is still on this project; otherwise the cached
                 // result waits for the next selection.
                 if (_selectedId == id)

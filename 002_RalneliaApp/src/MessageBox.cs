@@ -162,14 +162,15 @@ internal static class MessageBox
     // The last option is the Escape/close choice and the first is the default.
     public static int Choose(Window? owner, string heading, string body, params string[] choices)
     {
-        // Unlike Show, an owner that is not loaded is not cleared here.
+        // As in Show, an owner that is not loaded yet is cleared and the prompt centres on the screen.
         owner ??= System.Windows.Application.Current?.MainWindow;
+        if (owner != null && !owner.IsLoaded) owner = null;
         int picked = -1;
         var win = new Window
         {
             Title = "Ralnelia", Width = 420, SizeToContent = SizeToContent.Height,
             ResizeMode = ResizeMode.NoResize, ShowInTaskbar = false,
-            WindowStartupLocation = WindowStartupLocation.CenterOwner,
+            WindowStartupLocation = owner == null ? WindowStartupLocation.CenterScreen : WindowStartupLocation.CenterOwner,
             Owner = owner, Background = Theme.Bg1,
         };
         var root = new StackPanel { Margin = new Thickness(24, 20, 24, 20) };

@@ -255,9 +255,9 @@ public sealed class SchedulePage : UserControl, IPage
         // Up to three lanes are shown as bars. A null lane is drawn as an empty spacer so a bar
         // that spans several days stays on the same row in each cell.
         foreach (var lane in lanes.Take(3)) bottom.Children.Add(LaneBar(lane));
-        // OfType drops the null spacers, so the overflow count and the tooltip list only real
-        // lanes. The tooltip lists every lane, including the three already shown.
-        var extra = lanes.OfType<ScheduleLane>().Skip(3).ToList();
+        // The overflow counts the real lanes past the three slots shown; OfType drops the null
+        // spacers. The tooltip lists every lane, including the ones already shown.
+        var extra = lanes.Skip(3).OfType<ScheduleLane>().ToList();
         if (extra.Count > 0)
         {
             bottom.Children.Add(new TextBlock

@@ -78,7 +78,7 @@ internal static partial class ShellKit
     public static bool Transfer(Window owner, IReadOnlyList<string> paths, string folder, bool copy)
     {
         // 剪贴板同目录粘贴（剪切源仍在原位）= 复制成副本
-        bool same = paths.All(p => string.Equals(Path.GetDirectoryName(p),
+        bool same = paths.All(p => string.Equals(Path.GetDirectoryName(p)?.TrimEnd('\\'),
             folder.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase));
         // Moving items into the folder they already sit in changes nothing, so it reports false
         // and the caller treats it as cancelled. Pasting a cut into its own folder ends here.

@@ -22,7 +22,7 @@ public static class Theme
             if (File.Exists(FilePath) && StudioScheme.Find(File.ReadAllText(FilePath).Trim()) is { } s)
                 Current = s;
         }
-        catch (IOException) { }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
         // Apply runs even when nothing was loaded, so the default scheme's resources are written
         // at startup.
         Apply();
@@ -38,7 +38,7 @@ public static class Theme
             Directory.CreateDirectory(AppFlavor.DataDirectory);
             File.WriteAllText(FilePath, scheme.Id);
         }
-        catch (IOException) { }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
         // Record equality compares every field, so only a scheme differing in some colour or flag
         // counts as a change.
         if (scheme == Current) return;

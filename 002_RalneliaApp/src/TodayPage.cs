@@ -355,7 +355,7 @@ public sealed class TodayPage : UserControl, IPage
                     ? project.Name : entry.Cue.Title;
                 var parts = new[]
                 {
-                    project.Name == entry.Cue.Title ? null : project.Name,
+                    title == project.Name ? null : project.Name,
                     entry.Cue.Place.Length == 0 ? null : entry.Cue.Place,
                 }.OfType<string>();
                 var current2 = entry.StartLocal <= now && now <= entry.EndLocal;
