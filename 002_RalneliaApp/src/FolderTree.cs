@@ -54,8 +54,7 @@ internal sealed class FolderTree : UserControl
 		// Trailing backslashes are trimmed so that Root matches the keys in _children and the
 		// results of Path.GetDirectoryName. Watcher parents and Walk(Root) look up those same
 		// keys. A drive root keeps its backslash, as Path.GetDirectoryName gives it.
-		var full = Path.GetFullPath(root);
-		Root = full == Path.GetPathRoot(full) ? full : full.TrimEnd('\\');
+		Root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(root));
 		_editable = editable;
 		Focusable = true;
 		FocusVisualStyle = null;     // 连选它本身的虚线框

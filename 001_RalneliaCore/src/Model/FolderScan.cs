@@ -24,12 +24,8 @@ public sealed class FolderScan
         Root = Normalize(root);
     }
 
-    private static string Normalize(string path)
-    {
-        // A drive root keeps its separator: a bare "C:" would mean the current folder on that drive.
-        var full = Path.GetFullPath(path);
-        return full == Path.GetPathRoot(full) ? full : full.TrimEnd('\\', '/');
-    }
+    // A drive root keeps its separator: a bare "C:" would mean the current folder on that drive.
+    private static string Normalize(string path) => Path.TrimEndingDirectorySeparator(Path.GetFullPath(path));
 
     private static bool SamePath(string a, string b) =>
         string.Equals(Normalize(a), Normalize(b), StringComparison.OrdinalIgnoreCase);
