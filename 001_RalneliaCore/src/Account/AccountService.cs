@@ -277,7 +277,7 @@ public sealed class AccountService
     }
 
     public static string? ValidatePassword(string password) =>
-        password.Length >= 8 ? null : "密码至少 8 位";
+        password.Length >= MinPasswordLength ? null : "密码至少 8 位";
 
     private static void CheckUsername(string username)
     {

@@ -43,14 +43,13 @@ public static class ArchiveRules
             case ArchiveDestination.Directory:
                 {
                     if (string.IsNullOrEmpty(directory)) return null;
-                    string sub = subfolder switch
+                    return subfolder switch
                     {
                         ArchiveSubfolder.YearMonth => Path.Combine(directory, now.ToString("yyyy-MM", CultureInfo.InvariantCulture)),
                         ArchiveSubfolder.Year => Path.Combine(directory, now.ToString("yyyy", CultureInfo.InvariantCulture)),
                         ArchiveSubfolder.Type => Path.Combine(directory, Clean(typeTitle)),
                         _ => directory,
                     };
-                    return sub;
                 }
             default: // 另存为
                 // An empty chosen path counts as no choice and returns null, as the other branches
@@ -119,8 +118,8 @@ public static class ArchiveRules
     // ─── 工程 ───
 
     // 存成 UTC 的时刻，按本机时区换算后再格式化。
-    internal static string fmt(DateTime utc) => utc.ToLocalTime().ToString("yyyy/M/d HH:mm", CultureInfo.InvariantCulture);
-    internal static string dfmt(DateTime utc) => utc.ToLocalTime().ToString("yyyy/M/d", CultureInfo.InvariantCulture);
+    internal static string FormatLocalTime(DateTime utc) => utc.ToLocalTime().ToString("yyyy/M/d HH:mm", CultureInfo.InvariantCulture);
+    internal static string FormatLocalDate(DateTime utc) => utc.ToLocalTime().ToString("yyyy/M/d", CultureInfo.InvariantCulture);
 
     /// <summary>
     /// 把项目整理成一份 Markdown 摘要：概况、条目表、备注、进度记录，以及工程与交付。
@@ -134,10 +133,10 @@ public static class ArchiveRules
             "# " + p.Name,
             "",
             "- 类型：" + typeTitle,
-            "- 创建：" + fmt(p.CreatedAt),
+            "- 创建：" + FormatLocalTime(p.CreatedAt),
         };
-        if (p.CompletedAt is DateTime completedAt) lines.Add("- 完成：" + fmt(completedAt));
-        if (p.Deadline is DateTime deadline) lines.Add("- 截止：" + dfmt(deadline));
+        if (p.CompletedAt is DateTime completedAt) lines.Add("- 完成：" + FormatLocalTime(completedAt));
+        if (p.Deadline is DateTime deadline) lines.Add("- 截止：" + FormatLocalDate(deadline));
         if (p.CheckIns.Count > 0)
             lines.Add($"- 打卡：{p.CheckInCount} 天" + (p.TotalCheckInMinutes > 0 ? $"，累计 {p.TotalCheckInMinutes} 分钟" : ""));
         if (folder is not null) lines.Add("- 工程文件夹：" + folder);
@@ -160,8 +159,8 @@ public static class ArchiveRules
                     item.Number, item.Title,
                     item.Duration is int duration ? CueTime.Format(duration) : "",
                     Today.StageTitle(p, item), $"v{item.Version}",
-                    item.StartDate is DateTime sd ? dfmt(sd) : "",
-                    p.DoneDate(item) is DateTime doneDate ? dfmt(doneDate) : "",
+                    item.StartDate is DateTime sd ? FormatLocalDate(sd) : "",
+                    p.DoneDate(item) is DateTime doneDate ? FormatLocalDate(doneDate) : "",
                 };
                 // A pipe in a title would split the table cell, so it is escaped.
                 lines.Add("| " + string.Join(" | ", cells.Select(c => c.Replace("|", "\\|"))) + " |");
@@ -174,17 +173,17 @@ public static class ArchiveRules
         // The log is stored newest first (AddLog inserts at the front), and the summary keeps that
         // order. Progress is a fraction, so 0.375 rounds to 38%.
         lines.AddRange(p.Log.Select(l =>
-            $"- {fmt(l.Date)}  {l.Text}（{(int)Math.Round(l.Progress * 100)}%）"));
+            $"- {FormatLocalTime(l.Date)}  {l.Text}（{(int)Math.Round(l.Progress * 100)}%）"));
 
         if (scan is not null && (scan.Sessions.Count > 0 || scan.Deliveries.Count > 0))
         {
             lines.AddRange(new[] { "", "## 工程", "" });
             foreach (var session in scan.Sessions)
-                lines.Add($"- {session.Name}（{session.App}）· {scan.Relative(session.Main.Path)} · {dfmt(session.Main.Modified.ToUniversalTime())}" +
+                lines.Add($"- {session.Name}（{session.App}）· {scan.Relative(session.Main.Path)} · {FormatLocalDate(session.Main.Modified.ToUniversalTime())}" +
                           (session.Exports.Count > 0 ? " · 最新导出：" + session.Exports[0].Name : ""));
             if (scan.Deliveries.Count > 0)
                 lines.AddRange(new[] { "", "## 交付", "" }.Concat(
-                    scan.Deliveries.Select(d => "- " + scan.Relative(d.Path) + " · " + dfmt(d.Modified.ToUniversalTime()))));
+                    scan.Deliveries.Select(d => "- " + scan.Relative(d.Path) + " · " + FormatLocalDate(d.Modified.ToUniversalTime()))));
         }
         // Lines always end in "\n", whatever the platform, with one trailing newline.
         return string.Join("\n", lines) + "\n";

@@ -122,7 +122,7 @@ public sealed class CourseSlot
             Until = JsonUtil.GetString(o, "until"),
         };
         // Clone first, then remove known keys, so Extra holds only the unrecognised ones.
-        s.Extra = (JsonObject)JsonUtil.CloneObject(o);
+        s.Extra = JsonUtil.CloneObject(o);
         foreach (var k in Known) s.Extra.Remove(k);
         return s;
     }
@@ -181,7 +181,7 @@ public sealed class CourseBreak
             End = JsonUtil.GetDate(o, "end") ?? start,
             Name = JsonUtil.GetString(o, "name") ?? "",
         };
-        b.Extra = (JsonObject)JsonUtil.CloneObject(o);
+        b.Extra = JsonUtil.CloneObject(o);
         foreach (var k in new[] { "id", "start", "end", "name" }) b.Extra.Remove(k);
         return b;
     }
@@ -343,7 +343,7 @@ public sealed class CourseSettings
             SettledUntil = JsonUtil.GetDate(o, "settledUntil"),
         };
         // Extra keeps only keys not in Known, so unrecognised fields survive a save.
-        c.Extra = (JsonObject)JsonUtil.CloneObject(o);
+        c.Extra = JsonUtil.CloneObject(o);
         foreach (var k in Known) c.Extra.Remove(k);
         return c;
     }

@@ -83,7 +83,7 @@ public sealed class DeskBox
         if (node is not JsonObject o) return null;
         // Every field falls back to its default when absent or of the wrong kind, so a partial or
         // hand-edited entry still loads into a usable box.
-        var box = new DeskBox
+        return new DeskBox
         {
             Id = Guid.TryParse(JsonUtil.GetString(o, "id"), out var id) ? id : Guid.NewGuid(),
             Folder = JsonUtil.GetString(o, "folder") is { Length: > 0 } path ? path : null,
@@ -100,7 +100,6 @@ public sealed class DeskBox
             Width = Math.Max(Number(o, "width", 380), MinWidth),
             Height = Math.Max(Number(o, "height", 280), MinHeight),
         };
-        return box;
     }
 
     private static double Number(JsonObject o, string key, double fallback) =>
