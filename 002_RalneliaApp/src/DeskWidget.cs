@@ -171,7 +171,7 @@ public sealed class DeskWidget : Window
 
         var now = DateTime.Now;
         var items = MainWindow.TodayItems(App.Repo.Projects, App.Repo.Types);
-        var split = DeskBoard.InUsed(items, Hidden);
+        var split = DeskBoard.InUse(items, Hidden);
         var current = Current;
 
         UIElement view;

@@ -88,7 +88,7 @@ public class DeskTests
         foreach (var (from, to) in new[] { (-20.0, -19.0), (9.0, 10.0), (30.0, 31.0) })
             TodayTests.Cue(course, "").SetTimedSchedule(Day.AddHours(from), Day.AddHours(to));
         repo.Add(course);
-        var items = DeskBoard.InUsed(lib.Items(), _ => false);
+        var items = DeskBoard.InUse(lib.Items(), _ => false);
 
         var today = DeskBoard.TodayRows(items, now);
         Assert.Equal([film], today.Where(e => e.Item.Project.Id != show && e.Item.Project.Id != course.Id).Select(e => e.Item.Project.Id));
@@ -103,7 +103,7 @@ public class DeskTests
         Assert.Equal(habit, DeskBoard.CheckInCurrent(checkIns, null, Guid.NewGuid())!.Project.Id);
         Assert.Equal(DeskContent.Today, DeskBoard.Current("habit", m => m == "habit"));
         Assert.Equal(DeskContent.Course, DeskBoard.Current("course", _ => false));
-        Assert.DoesNotContain(DeskBoard.InUsed(lib.Items(), m => m == "habit"), t => t.Feature == "habit");
+        Assert.DoesNotContain(DeskBoard.InUse(lib.Items(), m => m == "habit"), t => t.Feature == "habit");
 
         // Press on the desk: the row's action still points at the same item, then it advances.
         var row = items.Single(t => t.Project.Id == film);

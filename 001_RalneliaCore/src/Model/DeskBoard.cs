@@ -51,7 +51,7 @@ public static class DeskBoard
     }
 
     /// <summary>没有删除、所属功能也没有隐藏的条目。</summary>
-    public static List<TodayProject> InUsed(IEnumerable<TodayProject> items, Func<string, bool> hidden) =>
+    public static List<TodayProject> InUse(IEnumerable<TodayProject> items, Func<string, bool> hidden) =>
         [.. items.Where(t => !t.Project.IsDeleted && !hidden(t.Feature))];
 
     /// <summary>今天模块的行：取今天的队列，去掉打卡组和打卡条目。</summary>
