@@ -138,7 +138,7 @@ public sealed class CassetteTape : Viewbox
         var ink = new SolidColorBrush(DeckColors.Ink);
         var ink2 = info.Overdue
             ? new SolidColorBrush(Color.FromRgb(224, 62, 62))
-            : (Brush)DeckColors.Ink2;
+            : DeckColors.Ink2;
         var header = new DockPanel { Width = 228d, Height = 26d, LastChildFill = true };
         var container = new TextBlock
         {

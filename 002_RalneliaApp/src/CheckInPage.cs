@@ -329,12 +329,12 @@ public sealed class CheckInPage : UserControl, IPage
             week.Children.Add(new TextBlock { Text = n, FontSize = 11, Opacity = 0.6, Margin = new Thickness(4, 0, 0, 0) });
         left.Children.Add(week);
 
-        var grid42 = new UniformGrid { Columns = 7 };
+        var monthGrid = new UniformGrid { Columns = 7 };
         // MonthGrid yields whole weeks, so leading and trailing days belong to the neighbouring
         // months. Cell dims those by comparing months.
         foreach (var day in CheckInBook.MonthGrid(_month))
-            grid42.Children.Add(Cell(day, projects, focus, types));
-        left.Children.Add(grid42);
+            monthGrid.Children.Add(Cell(day, projects, focus, types));
+        left.Children.Add(monthGrid);
 
         // 右边：项目列表
         var right = new StackPanel { Margin = new Thickness(0, 46, 0, 0) };

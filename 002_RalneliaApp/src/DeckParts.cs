@@ -98,8 +98,7 @@ internal static class DeckParts
     /// <summary>Round indicator lamp, unlit until <see cref="Flash"/>.</summary>
     public static Ellipse Lamp(double size = 8)
     {
-        var lamp = new Ellipse { Width = size, Height = size, Fill = new SolidColorBrush(DeckColors.LedOff), VerticalAlignment = VerticalAlignment.Center };
-        return lamp;
+        return new Ellipse { Width = size, Height = size, Fill = new SolidColorBrush(DeckColors.LedOff), VerticalAlignment = VerticalAlignment.Center };
     }
 
     /// <summary>Lights the lamp briefly, then relaxes back to unlit.</summary>
@@ -186,8 +185,7 @@ internal static class DeckParts
         window.Loaded += (_, _) => window.Clip = new RectangleGeometry(new Rect(0, 0, window.ActualWidth, window.ActualHeight), 8, 8);
         window.SizeChanged += (_, _) => window.Clip = new RectangleGeometry(new Rect(0, 0, window.ActualWidth, window.ActualHeight), 8, 8);
 
-        var rim = new Border { Child = window, Padding = new Thickness(8), CornerRadius = new CornerRadius(11), Background = new SolidColorBrush(DeckColors.WellRim), Width = width };
-        return rim;
+        return new Border { Child = window, Padding = new Thickness(8), CornerRadius = new CornerRadius(11), Background = new SolidColorBrush(DeckColors.WellRim), Width = width };
     }
 
     /// <summary>Dark tape-deck body (chassis gradient + rim).</summary>

@@ -64,7 +64,7 @@ internal static class DevShot
                         var rtb = new RenderTargetBitmap(
                             (int)(desk.ActualWidth * dpi.DpiScaleX), (int)(desk.ActualHeight * dpi.DpiScaleY),
                             dpi.PixelsPerInchX, dpi.PixelsPerInchY, PixelFormats.Pbgra32);
-                        rtb.Render((Visual)((System.Windows.Controls.ContentControl)desk).Content);
+                        rtb.Render((Visual)desk.Content);
                         var png = new PngBitmapEncoder();
                         png.Frames.Add(BitmapFrame.Create(rtb));
                         using (var fs = File.Create(path)) png.Save(fs);

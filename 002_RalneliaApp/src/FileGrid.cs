@@ -65,8 +65,7 @@ internal sealed class FileGrid : ListBox
             _rebuild = true;
         }
         IconsMode = icons;
-        ItemsPanelTemplate panel = new(new FrameworkElementFactory(icons ? typeof(WrapPanel) : typeof(StackPanel)));
-        ItemsPanel = panel;
+        ItemsPanel = new(new FrameworkElementFactory(icons ? typeof(WrapPanel) : typeof(StackPanel)));
     }
 
     public void Show(string folder, IReadOnlyList<DeskEntry> entries)

@@ -24,8 +24,7 @@ public sealed class IncomePage : UserControl, IPage
     public IncomePage()
     {
         _panel = new StackPanel { Margin = new Thickness(24, 16, 24, 24) };
-        var scroll = new ScrollViewer { Content = _panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
-        Content = scroll;
+        Content = new ScrollViewer { Content = _panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
 
         // Refresh returns early while hidden, so the page rebuilds each time it is shown and picks
         // up edits made elsewhere.

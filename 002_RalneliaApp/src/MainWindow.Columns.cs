@@ -85,7 +85,7 @@ public partial class MainWindow
                                 Setters = { new Setter(ToolTipProperty, "按 2026-10-25 这样填") },
                             };
                         if (col.Kind == "number")
-                            ((DataGridBoundColumn)custom).ElementStyle = new Style(typeof(TextBlock))
+                            custom.ElementStyle = new Style(typeof(TextBlock))
                             {
                                 Setters = { new Setter(TextBlock.TextAlignmentProperty, TextAlignment.Right) },
                             };
@@ -102,7 +102,7 @@ public partial class MainWindow
             if (columns.ShowFee)
             {
                 var fee = TextColumn(columns.Title("fee"), "Fee", 76, false, false);
-                ((DataGridBoundColumn)fee).ElementStyle = CellText(mono: true, align: TextAlignment.Right);
+                fee.ElementStyle = CellText(mono: true, align: TextAlignment.Right);
                 CueGrid.Columns.Add(fee);
             }
             if (columns.ShowPaid)
@@ -143,12 +143,12 @@ public partial class MainWindow
         if (columns.ShowNumber)
         {
             var number = TextColumn(columns.Title("number"), "Number", 44, false, false);
-            ((DataGridBoundColumn)number).ElementStyle = CellText(mono: true, align: TextAlignment.Center, Theme.Accent);
+            number.ElementStyle = CellText(mono: true, align: TextAlignment.Center, Theme.Accent);
             CueGrid.Columns.Add(number);
         }
 
         var title = TextColumn("名称", "Title", 2, false, true);
-        ((DataGridBoundColumn)title).ElementStyle = CellText();   // vertically centred, ellipsis
+        title.ElementStyle = CellText();   // vertically centred, ellipsis
         // Adding a trigger here works only because CellText returns a new, unused Style on every
         // call. A shared or already-applied style would be sealed and reject the change.
         title.ElementStyle.Triggers.Add(new DataTrigger          // completed → muted

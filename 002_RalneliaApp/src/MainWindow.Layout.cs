@@ -286,7 +286,7 @@ public partial class MainWindow : Window
         MinWidth = 560;
         MinHeight = 420;
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
-        SidebarColumn.Width = new GridLength(212);
+        SidebarColumn.Width = new GridLength(SidebarView.ExpandedWidth);
         DrawerLineColumn.Width = DrawerColumn.Width = new GridLength(0);
         DrawerHost.Visibility = Visibility.Collapsed;
         DrawerLine.SetResourceReference(Border.BackgroundProperty, "LineBrush");

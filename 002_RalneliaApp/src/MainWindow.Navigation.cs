@@ -390,7 +390,7 @@ public partial class MainWindow
         {
             var type = TypeOf(p, types);
             var id = p.Id;
-            var tape = ShelfTile.Make(new TodayProject(p, p.Feature(type), type), 252, _selection.Contains(id), details,
+            var tape = ShelfTile.Make(new TodayProject(p, p.Feature(type), type), SidebarView.CassetteWidth, _selection.Contains(id), details,
                 () => ClickShelfProject(id));
 
             tape.ContextMenu = RowMenu(p);

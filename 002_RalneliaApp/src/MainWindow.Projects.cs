@@ -81,7 +81,7 @@ public partial class MainWindow
         // of window width.
         var narrow = ViewPrefs.SidebarCollapsed ?? width < 1000d;
         _sidebar!.Collapsed = narrow;
-        var sidebar = narrow ? 72d : 212d;
+        var sidebar = narrow ? SidebarView.CompactWidth : SidebarView.ExpandedWidth;
         SidebarColumn.Width = new GridLength(sidebar);
 
         var drawerMode = HasDrawer;

@@ -60,11 +60,11 @@ public partial class MainWindow
 
     private (CueRow row, bool after)? DropTarget(DragEventArgs e)
     {
-        if (FindParent<DataGridRow>(e.OriginalSource as DependencyObject) is not { Item: CueRow target } target_row)
+        if (FindParent<DataGridRow>(e.OriginalSource as DependencyObject) is not { Item: CueRow target } targetRow)
             return null;
         // Dropping on the lower half of a row places the items after it, and the upper half places
         // them before; the indicator border is drawn on the matching edge.
-        return (target, e.GetPosition(target_row).Y > target_row.ActualHeight / 2);
+        return (target, e.GetPosition(targetRow).Y > targetRow.ActualHeight / 2);
     }
 
     /// <summary>往上找最近的 T（含自己）；找不到回 null。</summary>
@@ -370,7 +370,7 @@ public partial class MainWindow
                 var hidden = App.Marks.Hidden(p.Id).OrderBy(h => h, FileOps.NaturalOrder).ToList();
                 if (hidden.Count > 0)
                 {
-                    var more_h = new Button
+                    var showHidden = new Button
                     {
                         Content = _showingHidden ? $"收起已隐藏的 {hidden.Count} 项" : $"已隐藏 {hidden.Count} 项 ›",
                         Style = (Style)FindResource("Plain"), FontSize = 11,
@@ -379,8 +379,8 @@ public partial class MainWindow
                     };
                     // Toggling only flips a view flag and rebuilds the folder part; nothing is
                     // saved.
-                    more_h.Click += ToggleShowingHidden_Click;
-                    list.Children.Add(more_h);
+                    showHidden.Click += ToggleShowingHidden_Click;
+                    list.Children.Add(showHidden);
                     if (_showingHidden)
                         foreach (var item in hidden)
                         {

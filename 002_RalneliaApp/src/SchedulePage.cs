@@ -254,10 +254,10 @@ public sealed class SchedulePage : UserControl, IPage
         }
         // Up to three lanes are shown as bars. A null lane is drawn as an empty spacer so a bar
         // that spans several days stays on the same row in each cell.
-        foreach (var lane in lanes.Take(3)) bottom.Children.Add(LaneBar(lane));
+        foreach (var lane in lanes.Take(ScheduleCalendar.MaxLanes)) bottom.Children.Add(LaneBar(lane));
         // The overflow counts the real lanes past the three slots shown; OfType drops the null
         // spacers. The tooltip lists every lane, including the ones already shown.
-        var extra = lanes.Skip(3).OfType<ScheduleLane>().ToList();
+        var extra = lanes.Skip(ScheduleCalendar.MaxLanes).OfType<ScheduleLane>().ToList();
         if (extra.Count > 0)
         {
             bottom.Children.Add(new TextBlock

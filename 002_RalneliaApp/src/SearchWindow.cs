@@ -68,13 +68,12 @@ public sealed class SearchWindow : Window
         AutomationProperties.SetName(_list, "搜索结果");
         stack.Children.Add(_list);
 
-        var shell = new Border
+        Content = new Border
         {
             Child = stack, CornerRadius = new CornerRadius(14), BorderThickness = new Thickness(1),
             Margin = new Thickness(12), Background = Theme.Bg2, BorderBrush = Theme.LineBrush,
             Effect = new DropShadowEffect { BlurRadius = 24, ShadowDepth = 6, Opacity = 0.30 },
         };
-        Content = shell;
 
         _query.TextChanged += (_, _) => Update();
         PreviewKeyDown += OnKey;

@@ -367,11 +367,11 @@ internal sealed partial class SidebarView : DockPanel
         // At most 8 rows are drawn, but ids still holds every project in this view. Ctrl+A and
         // Shift-click ranges therefore reach the hidden ones too. For example, 11 projects give 8
         // rows plus "还有 3 个 ›".
-        foreach (var p in projects.Take(8))
+        foreach (var p in projects.Take(Sidebar.Limit))
             section.Children.Add(Indent(ProjectRow(p, nav, ids, key, folder, now), indent));
-        if (projects.Count > 8)
+        if (projects.Count > Sidebar.Limit)
         {
-            var more = Plain(new TextBlock { Text = $"还有 {projects.Count - 8} 个 ›", FontSize = 11, Foreground = Theme.Accent }, $"看全部「{nav.Label}」");
+            var more = Plain(new TextBlock { Text = $"还有 {projects.Count - Sidebar.Limit} 个 ›", FontSize = 11, Foreground = Theme.Accent }, $"看全部「{nav.Label}」");
             more.HorizontalAlignment = HorizontalAlignment.Left;
             more.Margin = new Thickness(36 + indent, 3, 0, 3);
             more.Click += (_, _) => _main.Navigate(nav);

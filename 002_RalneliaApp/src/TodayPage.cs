@@ -239,7 +239,7 @@ public sealed class TodayPage : UserControl, IPage
         var primaryTitle = awaitingDone ? "完成" : Today.ActionText(t, primary, now);
         var keys = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 12, 0, 4) };
         var keyslot = new StackPanel { Orientation = Orientation.Horizontal };
-        var keys_ = new System.Windows.Controls.Border
+        var keyslotFrame = new System.Windows.Controls.Border
         {
             Child = keyslot,
             Background = new SolidColorBrush(DeckColors.KeySlot),
@@ -252,15 +252,15 @@ public sealed class TodayPage : UserControl, IPage
             ToolTip = backAction.Kind == TodayBackKind.None ? "没有可以退回的" : "退回：" + Today.BackText(p, backAction, now),
         };
         back.Click += (_, _) => GoBack(t);
-        var primary2 = new DeckKeyButton("▶", 95.36, 46, primaryTitle.Length == 0 ? "推进" : primaryTitle)
+        var primaryKey = new DeckKeyButton("▶", 95.36, 46, primaryTitle.Length == 0 ? "推进" : primaryTitle)
         {
             IsEnabled = primary.Kind != TodayActionKind.None || awaitingDone,
             ToolTip = primaryTitle.Length == 0 ? "现在没有可以推进的" : primaryTitle,
         };
-        primary2.Click += (_, _) => PressPrimary(t);
+        primaryKey.Click += (_, _) => PressPrimary(t);
         keyslot.Children.Add(back);
-        keyslot.Children.Add(primary2);
-        keys.Children.Add(keys_);
+        keyslot.Children.Add(primaryKey);
+        keys.Children.Add(keyslotFrame);
         _lamp = DeckParts.Lamp(8);
         _lamp.Margin = new Thickness(14, 0, 14, 0);
         keys.Children.Add(_lamp);
@@ -273,7 +273,7 @@ public sealed class TodayPage : UserControl, IPage
             {
                 Text = press, FontSize = 11, Foreground = print, TextTrimming = TextTrimming.CharacterEllipsis,
             });
-        else if (!primary2.IsEnabled && p.Source == Project.ProgressSource.Items
+        else if (!primaryKey.IsEnabled && p.Source == Project.ProgressSource.Items
                                       && Today.CurrentItem(p, now) is { } cur)
             right.Children.Add(new TextBlock
             {
@@ -409,7 +409,7 @@ public sealed class TodayPage : UserControl, IPage
         foreach (var habit in habits)
         {
             var p = habit.Project;
-            var color = ((SolidColorBrush)FolderWindow.Brush(ColorOf(p, types))).Color;
+            var color = FolderWindow.Brush(ColorOf(p, types)).Color;
             var checkedToday = p.CheckedToday;
             var tile = new StackPanel
             {
