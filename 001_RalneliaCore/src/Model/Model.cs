@@ -196,7 +196,7 @@ public sealed class StageVocabulary
         else v.Stages = new();
         // Fewer than two stages, including an empty or unreadable list, is replaced by the Generic
         // stages; validation limits are not applied here.
-        if (v.Stages.Count < 2) v.Stages = Presets.Generic.Clone().Stages;
+        if (v.Stages.Count < MinStages) v.Stages = Presets.Generic.Clone().Stages;
         return v;
     }
 
