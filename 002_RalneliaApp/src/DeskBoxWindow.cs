@@ -95,7 +95,7 @@ internal sealed class DeskBoxWindow : Window
         ShowInTaskbar = false;
         ShowActivated = false;
         Background = Brushes.Transparent;
-        MinWidth = 200;
+        MinWidth = DeskBox.MinWidth;
         WindowChrome.SetWindowChrome(this, new WindowChrome
         {
             CaptionHeight = 0,

@@ -208,7 +208,7 @@ public partial class StageEditorWindow : Window
         }
 
         // At least two stages must remain so a start and an end always exist.
-        if (_stages.Count <= 2)
+        if (_stages.Count <= StageVocabulary.MinStages)
         {
             ShowMessage("至少要 2 个阶段");
             return;
@@ -219,7 +219,7 @@ public partial class StageEditorWindow : Window
 
     private void Add_Click(object sender, RoutedEventArgs e)
     {
-        if (_stages.Count >= 8)
+        if (_stages.Count >= StageVocabulary.MaxStages)
         {
             return;
         }

@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using Ralnelia.Core.Model;
+using Ralnelia.Core.Storage;
 
 namespace Ralnelia.App;
 
@@ -31,7 +32,7 @@ public sealed class TrashWindow : Window
             Text = "最近删除", FontSize = 15, FontWeight = FontWeights.SemiBold,
             Margin = new Thickness(0, 0, 0, 6)
         });
-        _panel.Children.Add(Ui.Muted($"删除的项目在这里保留 {30} 天，之后自动永久删除。" +
+        _panel.Children.Add(Ui.Muted($"删除的项目在这里保留 {ProjectRepository.TrashDays} 天，之后自动永久删除。" +
                                      "登录后其他设备上也会一起恢复或删除。", 11));
 
         if (projects.Count == 0)
@@ -111,7 +112,7 @@ public sealed class TrashWindow : Window
         // shows 1 day left and anything past 30 days shows 0 rather than a negative count. A
         // project with no DeletedAt shows the full 30.
         var remaining = p.DeletedAt is { } d
-            ? Math.Max(30 - (int)(DateTime.UtcNow - d).TotalDays, 0) : 30;
+            ? Math.Max(ProjectRepository.TrashDays - (int)(DateTime.UtcNow - d).TotalDays, 0) : ProjectRepository.TrashDays;
         var text = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
         text.Children.Add(new TextBlock
         {
